@@ -31,7 +31,7 @@ namespace DataIO
         public int DetermineCpuCores()
         {
             var max = Environment.ProcessorCount;
-            if (CpuCoresMode == CPUCoresMode.Manual && CpuCores != null && CpuCores <= max)
+            if (CpuCoresMode == CPUCoresMode.Custom && CpuCores != null && CpuCores <= max)
                 return CpuCores.Value;
             return max;
         }

@@ -1,5 +1,3 @@
-using DataIO.Globals;
-using DataIO.StabilityCoefficient;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.Statistics;
@@ -825,8 +823,8 @@ namespace DataIO
                 int[] indexes = parameters.Select(p => p.Index).ToArray();
                 // Stability is scored from the globally best run's inputs against each window's
                 // chosen inputs, once in rolling mode and once in anchored mode.
-                bestRuns.CurrentStabilityScoresRolling = StabilityCoefficient.Utils.CalcStabilityScore(false, bestRuns.BestOptimizationRun.Inputs, summaries.Select(s => s.Run.Inputs).ToArray(), indexes);
-                bestRuns.CurrentStabilityScoresAnchored = StabilityCoefficient.Utils.CalcStabilityScore(true, bestRuns.BestOptimizationRun.Inputs, summaries.Select(s => s.Run.Inputs).ToArray(), indexes);
+                bestRuns.CurrentStabilityScoresRolling = Utils.CalcStabilityScore(false, bestRuns.BestOptimizationRun.Inputs, summaries.Select(s => s.Run.Inputs).ToArray(), indexes);
+                bestRuns.CurrentStabilityScoresAnchored = Utils.CalcStabilityScore(true, bestRuns.BestOptimizationRun.Inputs, summaries.Select(s => s.Run.Inputs).ToArray(), indexes);
 
                 resultsDict.Add(settings, bestRuns);
                 // Progress counters are static and shared by every instance. Reset() must be
@@ -840,7 +838,7 @@ namespace DataIO
             Log.Info($"{ElaspedTimeText}");
             if(SoundEnabled && !string.IsNullOrEmpty(SoundFile))
             {
-                StabilityCoefficient.Utils.PlaySound(SoundFile);
+                Utils.PlaySound(SoundFile);
             }
 
             return resultsDict;

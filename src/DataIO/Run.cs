@@ -76,7 +76,7 @@ namespace DataIO
             };
         }
 
-        public PerformanceMetrics GetPerofmance(DateTime startDate, DateTime endDate, Positions? position)
+        public PerformanceMetrics GetPerofmance(DateTime startDate, DateTime endDate, Positions? position = null)
         {
             // The window is half-open: an exit at startDate is included and one at endDate is not.
             // The bar-based overloads below are inclusive at both ends.
@@ -338,7 +338,7 @@ namespace DataIO
                 {
                     if (high != null && low != null)
                     {
-                        var drawdown = (high - low).Value;
+                        var drawdown = high.Value - Math.Min(low.Value, iequity);
                         drawdownEntities.Add(new DrawdownEntity
                         {
                             Drawdown = drawdown,
@@ -412,7 +412,7 @@ namespace DataIO
                 {
                     if (high != null && low != null)
                     {
-                        var drawdown = (high - low).Value;
+                        var drawdown = high.Value - Math.Min(low.Value, iequity);
                         drawdownEntities.Add(new DrawdownEntity
                         {
                             Drawdown = drawdown,

@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+using DataIO;
+using Xunit;
+
+namespace DataIO.Tests
+{
+    public class RunPerformanceTests
+    {
+        [Fact]
+        public void GetPerofmanceMeasuresEquityDrawdownAndDates()
+        {
+            // Equity 100, 50, 250, 150: drawdowns of 50 and 100 after the highs 100 and 250.
+            var run = TestData.MakeRun("1 2", (1, 3, 100), (4, 6, -50), (7, 9, 200), (10, 12, -100));
+            run.DrawdownMode = DrawdownModes.ClosedTradeDrawdown;
+
+            var all = run.GetPerofmance(TestData.Day(1), TestData.Day(13));
+            Assert.Equal(150, all.NetProfit);
+            Assert.Equal(4, all.TradesCount);
+            Assert.Equal(-100, all.MaxDrawdown);
+            Assert.Equal(-75, all.AvgOfTopFiveDrawdowns);
+            Assert.Equal(250, all.EquityAtStartDrawdown);
+            Assert.Equal(0.5f, all.PercentProfitable);
+            Assert.Equal(2f, all.ProfitFactor);
+            Assert.Equal(TestData.Day(1), all.StartDate);
+            Assert.Equal(12, all.DaysCount);
+
+            // The end date is left out; the trades before the start make the equity at the beginning.
+            var late = run.GetPerofmance(TestData.Day(9), TestData.Day(12));
+            Assert.Equal(200, late.NetProfit);
+            Assert.Equal(50, late.EquityAtBeginningOfRun);
+
+            // By bars the window is inclusive and reported from the first to the last exit.
+            var byBars = run.GetPerofmance(4, 9, null, 0);
+            Assert.Equal(150, byBars.NetProfit);
+            Assert.Equal(TestData.Day(6), byBars.StartDate);
+            Assert.Equal(TestData.Day(9), byBars.EndDate);
+            Assert.Equal(6, byBars.BarsCount);
+
+            // The commission replaces the file's costs on every trade.
+            Assert.Equal(110, run.GetPerofmance(1, 12, null, 10f).NetProfit);
+        }
+
+        [Fact]
+        public void EquityMatchDegreeOfRunsThatShareExitTimes()
+        {
+            var isRun = TestData.MakeRun("1", (1, 2, 10), (2, 3, 20), (3, 4, -5), (4, 5, 30), (4, 5, 5));
+            var same = TestData.MakeRun("1", (1, 2, 20), (2, 3, 40), (3, 4, -10), (4, 5, 60), (4, 5, 10));
+            var other = TestData.MakeRun("2", (1, 2, 30), (2, 3, -20), (3, 4, 25), (4, 5, -30));
+            var points = TradeHelper.GetTradesDatesNetProfit(isRun.Trades, 0);
+
+            // Trades that close together make one point.
+            Assert.Equal(4, points.Length);
+            Assert.Equal(35, points.Last().Value);
+            Assert.Equal(1, Utils.CalcEquityMatchDegree(points, TradeHelper.GetTradesDatesNetProfit(same.Trades, 0), 100), 6);
+            Assert.True(Utils.CalcEquityMatchDegree(points, TradeHelper.GetTradesDatesNetProfit(other.Trades, 0), 100) < 0.5);
+            Assert.Equal(0, Utils.CalcEquityMatchDegree(points, TradeHelper.GetTradesDatesNetProfit(same.Trades, 0), 10));
+        }
+    }
+}
