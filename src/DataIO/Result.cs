@@ -109,7 +109,7 @@ namespace DataIO
             string path = Path.Combine(folderPath, Settings.GetWFReportFileNameIs(System));
             string walkForwardType = Settings.Anchored ? "Anchored" : "Rolling";
             string isOosText = Settings.GetIsOosText();
-            string dateRange = Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
+            string dateRange = !Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
 
             var sb = new StringBuilder();
             sb.AppendLine();
@@ -147,7 +147,7 @@ namespace DataIO
             string path = Path.Combine(folderPath, Settings.GetWFReportFileNameOos(System));
             string walkForwardType = Settings.Anchored ? "Anchored" : "Rolling";
             string isOosText = Settings.GetIsOosText();
-            string dateRange = Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
+            string dateRange = !Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
 
             var sb = new StringBuilder();
             sb.AppendLine();
@@ -173,7 +173,7 @@ namespace DataIO
         {
             string walkForwardType = Settings.Anchored ? "Anchored" : "Rolling";
             string isOosText = Settings.GetIsOosText();
-            string dateRange = Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
+            string dateRange = !Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
 
             var sb = new StringBuilder();
             sb.AppendLine();
@@ -293,7 +293,7 @@ namespace DataIO
         {
             string walkForwardType = Settings.Anchored ? "Anchored" : "Rolling";
             string isOosText = Settings.GetIsOosText();
-            string dateRange = Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
+            string dateRange = !Settings.HasDateFilter ? "All trades" : From.ToShortDateString() + "-" + To.ToShortDateString();
 
             var sb = new StringBuilder();
             sb.AppendLine();
