@@ -3,7 +3,10 @@ using System.Runtime.CompilerServices;
 
 namespace DataIO {
     public static class FtpLicense {
-        private static readonly string[] _FtpServers =
+        /// <summary>
+        /// The licence FTP servers, tried in turn.
+        /// </summary>
+        public static string[] Servers { get; set; } =
             {
                 "ftp://203.0.113.10/",
                 "ftp://license.ftphost.example/"
@@ -11,7 +14,7 @@ namespace DataIO {
 
         public static bool Check(string username, string password) {
             var result = false;
-            foreach (var s in _FtpServers) {
+            foreach (var s in Servers) {
                 result = TestFtpServer(s, username, password);
                 if (result) {
                     break;
