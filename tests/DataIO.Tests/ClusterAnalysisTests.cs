@@ -17,6 +17,15 @@ namespace DataIO.Tests
                 false, DateTime.MinValue, DateTime.MaxValue, false, 50, 10, false, false, null);
         }
 
+        /// <summary>One setting's result over runs of 400 bars, with a date range set for the reports.</summary>
+        public static Result Analyse(WalkForwardType type, bool anchored, int param1, int param2)
+        {
+            var result = RunAnalysis(Grid(type, anchored, param1, param1, param2, param2), TestData.MakeRuns(400), 400).Values.Single();
+            result.From = new DateTime(2020, 2, 1);
+            result.To = new DateTime(2021, 1, 31);
+            return result;
+        }
+
         static ClusterAnalysisSettings Grid(WalkForwardType type, bool anchored, int start1, int stop1, int start2, int stop2) => new ClusterAnalysisSettings
         {
             Parameter1 = new WFInput { Start = start1, Stop = stop1, Increment = 10 },

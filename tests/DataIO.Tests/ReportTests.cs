@@ -2,32 +2,16 @@ using System;
 using System.IO;
 using System.Linq;
 using DataIO;
-using WalkForwardOptimizer;
 using Xunit;
 
 namespace DataIO.Tests
 {
     public class ReportTests
     {
-        static Result Analyse(WalkForwardType type, bool anchored, int param1, int param2)
-        {
-            var grid = new ClusterAnalysisSettings
-            {
-                Parameter1 = new WFInput { Start = param1, Stop = param1, Increment = 1 },
-                Parameter2 = new WFInput { Start = param2, Stop = param2, Increment = 1 },
-                Type = type,
-                IsAnchored = anchored
-            };
-            var result = ClusterAnalysisTests.RunAnalysis(grid, TestData.MakeRuns(400), 400).Values.Single();
-            result.From = new DateTime(2020, 2, 1);
-            result.To = new DateTime(2021, 1, 31);
-            return result;
-        }
-
         [Fact]
         public void ReportsHeadTheDateRangeOnlyWithADateFilter()
         {
-            var result = Analyse(WalkForwardType.RunsOos, true, 20, 4);
+            var result = ClusterAnalysisTests.Analyse(WalkForwardType.RunsOos, true, 20, 4);
             var range = result.From.ToShortDateString() + "-" + result.To.ToShortDateString();
             var folder = TestData.TempFolder();
             Func<string>[] reports =
@@ -56,7 +40,7 @@ namespace DataIO.Tests
         [Fact]
         public void ReportsListEachWindowAndTheRecommendedInputs()
         {
-            var result = Analyse(WalkForwardType.Days, false, 100, 50);
+            var result = ClusterAnalysisTests.Analyse(WalkForwardType.Days, false, 100, 50);
             var text = result.WalkForwardSummaryToString();
 
             Assert.Contains("System1   Rolling Walk-Forward Optimization (IS Days: 100, OOS Days: 50): All trades", text);
