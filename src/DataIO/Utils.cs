@@ -314,8 +314,8 @@ namespace DataIO
             // Keeps the most recent percent of the aligned pairs, truncated, in newest-first
             // order.
             int m = (int)(yOut_1.Count * (percent / 100.0));
-            yOut2 = yOut_1.OrderByDescending(v => v.DateTime).Select(v => v.Value).Take(m).ToArray();
-            yOut1 = yOut_2.OrderByDescending(v => v.DateTime).Select(v => v.Value).Take(m).ToArray();
+            yOut1 = yOut_1.OrderByDescending(v => v.DateTime).Select(v => v.Value).Take(m).ToArray();
+            yOut2 = yOut_2.OrderByDescending(v => v.DateTime).Select(v => v.Value).Take(m).ToArray();
         }
 
         public static double CalcPearsonOfCurves(double[] y1, double[] y2)

@@ -56,5 +56,37 @@ namespace DataIO.Tests
             Assert.True(Utils.CalcEquityMatchDegree(points, TradeHelper.GetTradesDatesNetProfit(other.Trades, 0), 100) < 0.5);
             Assert.Equal(0, Utils.CalcEquityMatchDegree(points, TradeHelper.GetTradesDatesNetProfit(same.Trades, 0), 10));
         }
+
+        [Fact]
+        public void TradesFollowTheTradeTypeAndPositionFilters()
+        {
+            var run = new Run
+            {
+                Trades = new[] { TestData.MakeTrade(5, 6, 40, Positions.Short), TestData.MakeTrade(1, 2, 100), TestData.MakeTrade(3, 4, -30, Positions.Short) }.ToList()
+            };
+            Assert.Equal(new[] { 2, 4, 6 }, run.OrderedTrades.Select(t => t.BarsOnExit));
+
+            var shortOnly = run.ShallowClone();
+            shortOnly.WalkForwardTradeType = WalkForwardTradeType.ShortOnly;
+            Assert.Equal(new[] { 6, 4 }, shortOnly.Trades.Select(t => t.BarsOnExit));
+            shortOnly.Trades.Clear();
+            Assert.Equal(3, run.Trades.Count);
+            run.WalkForwardTradeType = WalkForwardTradeType.LongOnly;
+            Assert.Equal(100, run.GetPerofmance(TestData.Day(1), TestData.Day(7)).NetProfit);
+            run.WalkForwardTradeType = WalkForwardTradeType.ALL;
+            Assert.Equal(10, run.GetPerofmance(TestData.Day(1), TestData.Day(7), Positions.Short).NetProfit);
+
+            var p = run.GetPerofmance(TestData.Day(1), TestData.Day(7));
+            Assert.Equal(110, p.NetProfit);
+            // The period is shown two days earlier; a year's profit is scaled from the days.
+            Assert.Equal("2019/12/30 - 2020/01/05", p.Period);
+            Assert.Equal(110f / 6 * 365, p.AnnualizedPnl, 2);
+            Assert.Equal(1, p.PromoteTrades(3));
+            Assert.Equal(0, p.PromoteTrades(4));
+            Assert.Equal(0.0003f, new PerformanceMetrics { MaxDrawdown = -30 }.MaxDrawdownRatio, 6);
+            // Nothing in the window: the dates and the equity before it.
+            var empty = run.GetPerofmance(TestData.Day(7), TestData.Day(9));
+            Assert.Equal((0, 110f, 2f), (empty.TradesCount, empty.EquityAtBeginningOfRun, empty.DaysCount));
+        }
     }
 }
