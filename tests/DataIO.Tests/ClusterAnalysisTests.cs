@@ -108,6 +108,37 @@ namespace DataIO.Tests
             Assert.NotEqual(s[1].Run.AdHocFitness, s[1].CustomFitnessFunction);
         }
 
+        [Fact]
+        public void EveryLayoutRunsAnchoredAndRollingWithTruePeriodsAndReportsProgress()
+        {
+            var types = new[] { (WalkForwardType.Bars, 200), (WalkForwardType.RunsIs, 70), (WalkForwardType.RunsIsBkwd, 70),
+                (WalkForwardType.RunsIsFullPeriod, 40), (WalkForwardType.RunsIsFullPeriodBkwd, 40), (WalkForwardType.RunsOosBkwd, 20) };
+            foreach (var (type, param1) in types)
+                foreach (var anchored in new[] { true, false })
+                {
+                    ClusterAnalysis.Reset();
+                    var analysis = new ClusterAnalysis { CpuCores = 2 };
+                    var result = analysis.Run(Grid(type, anchored, param1, param1, type == WalkForwardType.Bars ? 50 : 4, type == WalkForwardType.Bars ? 50 : 4),
+                        "/data/S", TestData.MakeRuns(400), TestData.MakePrices(400), TestData.Parameters, false, DateTime.MinValue, DateTime.MaxValue,
+                        true, 50, 10, true, true, "missing.wav").Values.Single();
+
+                    // Bars: the traded span 1..399 holds (399 - 200) / 50 windows.
+                    Assert.Equal(type == WalkForwardType.Bars ? 3 : 4, result.Summaries.Length);
+                    Assert.All(result.Summaries, s => Assert.True(s.InSamplePerformance.TradesCount > 0, $"{type} {anchored}"));
+                    // With true periods each window is dated by the bars' own times.
+                    Assert.Equal(TestData.Day(result.RunsBars[0].InSampleStartBar), result.Summaries[0].InSamplePerformance.StartDate);
+                    Assert.Equal(400, analysis.BarsNumberDate.Count);
+                    Assert.Equal(100f, ClusterAnalysis.Progress);
+                }
+
+            Assert.Matches(@"^Cluster Analysis Time: \d\d:\d\d:\d\d$", ClusterAnalysis.ElaspedTimeText);
+            Assert.Matches(@"^Time: \d\d:\d\d:\d\d  Est Remaining: 00:00:00$", ClusterAnalysis.CurrentTimeText);
+            Assert.Equal("Runs = 4", ClusterAnalysis.CurrentSettingsText.Substring(ClusterAnalysis.CurrentSettingsText.Length - 8));
+            ClusterAnalysis.Reset();
+            Assert.Equal("Est Remaining: pending", ClusterAnalysis.CurrentRemainingTimeText);
+            Assert.True(float.IsNaN(ClusterAnalysis.Progress));
+        }
+
         static int[] Bars(RunBars r) => new[] { r.InSampleStartBar, r.InSampleEndBar, r.OutOfSampleStartBar, r.OutOfSampleEndBar };
     }
 }
