@@ -10,33 +10,27 @@ namespace DataIO
 {
     public class ClusterAnalysis
     {
-        private int GetWalkForwardRuns(Run[] runs, Settings settings)
+        private int GetWalkForwardRuns(Run[] runs, Dictionary<DateTime, PriceBar> prices, Settings settings)
         {
+            // Runs with no trades are left out, as in BuildRunsBars.
+            runs = runs?.Where(r => r.Trades.Count > 0).ToArray();
             if (runs == null || runs.Length == 0)
                 return 0;
             switch (settings.WalkForwardType)
             {
                 case WalkForwardType.Days:
-                    DateTime day0 = runs.Min(t => t.Trades[0].EntryDateTime).Date;
-                    DateTime day1 = runs.Max(t => t.Trades.Last().ExitDateTime.Date);
-                    day1 = day1.AddDays(1);
-                    int days = (int)Math.Floor((day1.AddSeconds(-1) - day0).TotalDays);
+                    GetDaysCount(runs, prices, out DateTime _, out int days);
                     int isDays = settings.WalkForwardIsDays;
                     int oosDays = settings.WalkForwardOosDays;
                     // Must agree with BuildRunsBarsByDays, because BuildSummary indexes RunsBars
-                    // up to this count. This version measures only the traded span, while the day
-                    // builder uses the price keys when they exist.
+                    // up to this count, so both measure the same span.
                     int days_walk_forward_runs = (days - isDays) / oosDays;
                     return days_walk_forward_runs;
                 case WalkForwardType.Bars:
-                    int minBarsOnEntry = runs.Min(t => t.Trades[0].BarsOnEntry);
-                    int maxBarsOnExit = runs.Max(t => t.Trades.Last().BarsOnExit);
-                    int bars = maxBarsOnExit - minBarsOnEntry + 1;
+                    GetBarsCount(runs, prices, settings.HasDateFilter, out int _, out int _, out int bars);
                     int bar_is_bars = settings.WalkForwardIsBars;
                     int bar_oos_bars = settings.WalkForwardOosBars;
-                    // Bar count here spans only the traded bars. GetBarsCount without a date
-                    // filter starts at bar 1 and adds trailing price bars, so the two counts can
-                    // differ.
+                    // The same bar count as BuildRunsBarsByBars.
                     int b_walk_forward_runs = (bars - bar_is_bars) / bar_oos_bars;
                     return b_walk_forward_runs;
                 case WalkForwardType.RunsOos:
@@ -127,14 +121,14 @@ namespace DataIO
                     BarsNumberDate.Add(lastBarsNumber, dateTime);
                     // The first matched timestamp may carry a bar number above 1. The numbers
                     // below it are filled backward from earlier price keys, stopping at bar 1 or
-                    // at index 1.
+                    // at index 0.
                     if (BarsNumberDate.Count == 1 && barsNumber > 1)
                     {
                         // ensure we fill full range from the beginning
                         long l = lastBarsNumber - 1;
                         // This backfill can clash with later matched bar numbers if prices hold
                         // gaps. In that case Dictionary.Add throws on the duplicate key.
-                        for (int j = i - 1; j > 0; j--)
+                        for (int j = i - 1; j >= 0; j--)
                         {
                             BarsNumberDate.Add(l--, SortedDate[j]);
                             if (l <= 0)
@@ -163,8 +157,8 @@ namespace DataIO
             int barsPerRunOOS = WalkForwardOosBars;
             // Integer division drops any partial trailing window. Example: 1000 bars, 300
             // in-sample and 100 out-of-sample give (1000 - 300) / 100 = 7 runs. A zero OOS length
-            // throws.
-            int nRuns = (totalBarsCount - barsPerRunIS) / barsPerRunOOS;
+            // throws; an in-sample length beyond the bars gives no runs.
+            int nRuns = Math.Max(0, (totalBarsCount - barsPerRunIS) / barsPerRunOOS);
 
             RunBars[] runsBars = new RunBars[nRuns];
             for (int i = 0; i < nRuns; i++)
@@ -185,7 +179,7 @@ namespace DataIO
             GetDaysCount(runs, prices, out DateTime firstDay, out int totalDaysCount);
             int daysPerRunIS = WalkForwardIsDays;
             int daysPerRunOOS = WalkForwardOosDays;
-            int nRuns = (totalDaysCount - daysPerRunIS) / daysPerRunOOS;
+            int nRuns = Math.Max(0, (totalDaysCount - daysPerRunIS) / daysPerRunOOS);
 
             RunBars[] runsBars = new RunBars[nRuns];
             for (int i = 0; i < nRuns; i++)
@@ -424,9 +418,9 @@ namespace DataIO
                 lastDay = lastDay.AddDays(1);
                 lastDay = lastDay.AddSeconds(-1);
             }
-            // Example: first day Jan 1 and last day Jan 10 at 23:59:59 give 9.99 days, floored to
-            // 9.
-            daysCount = (int)Math.Floor((lastDay - firstDay).TotalDays);
+            // Example: first day Jan 1 and last day Jan 10 at 23:59:59 give 9.99 days, rounded up
+            // to 10.
+            daysCount = (int)Math.Ceiling((lastDay - firstDay).TotalDays);
         }
         private static void GetFirstAndLastBar(Run[] runs, out int firstBar, out int lastBar, out DateTime firstDateTime, out DateTime lastDateTime)
         {
@@ -457,13 +451,13 @@ namespace DataIO
                 }
             }
         }
-        private Summary[] BuildSummary(RunBars[] RunsBars, Run[] Runs, Settings settings)
+        private Summary[] BuildSummary(RunBars[] RunsBars, Run[] Runs, Dictionary<DateTime, PriceBar> prices, Settings settings)
         {
             if (RunsBars == null || RunsBars.Length == 0)
                 return null;
-            // The loop bound comes from GetWalkForwardRuns, not from RunsBars.Length. If it
-            // returns more windows than RunsBars holds, RunsBars[i] throws.
-            int numberOFWalkForwardRuns = GetWalkForwardRuns(Runs, settings);
+            // The loop bound comes from GetWalkForwardRuns, which counts over the same span as
+            // the layout builders, not from RunsBars.Length.
+            int numberOFWalkForwardRuns = GetWalkForwardRuns(Runs, prices, settings);
             Summary[] summaries = new Summary[numberOFWalkForwardRuns];
 
             for (int i = 0; i < numberOFWalkForwardRuns; i++)
@@ -807,10 +801,15 @@ namespace DataIO
                 }
 
                 var runsBars = BuildRunsBars(runs, prices, settings); // Analysis part
-                var summaries = BuildSummary(runsBars, runs, settings); // Analysis part
+                var summaries = BuildSummary(runsBars, runs, prices, settings); // Analysis part
                 var bestRuns = BuildBestRuns(summaries, runs, settings); // Analysis part
-                // BuildBestRuns returns null when there are no summaries, so this assignment
-                // throws for settings that produce no windows.
+                // BuildBestRuns returns null when there are no summaries: a setting that
+                // produces no windows gives no result.
+                if (bestRuns == null)
+                {
+                    DoneWF++;
+                    continue;
+                }
                 bestRuns.Settings = settings;
                 bestRuns.DataFolderPath = dataFolderPath;
                 bestRuns.From = from;

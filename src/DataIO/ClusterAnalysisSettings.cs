@@ -70,7 +70,9 @@ namespace DataIO {
                     Increment = Parameter2.Increment
                 },
                 Type = Type,
-                IsAnchored = IsAnchored
+                IsAnchored = IsAnchored,
+                IsInSample = IsInSample,
+                IsBackward = IsBackward
             };
         }
     }

@@ -23,7 +23,7 @@ namespace DataIO {
         }
 
         public bool IsFiltered(float value) {
-            return value <= Min || value >= Max;
+            return value < Min || value > Max;
         }
 
         public bool Valid => Min <= Max;
@@ -52,7 +52,7 @@ namespace DataIO {
 
 
         public static void ResetDefault() {
-            CandidateParameters.AddRange(TableHelper.StabilityScoresDataColumns);
+            TableHelper.StabilityScoresDataColumns.ToList().ForEach(AddParameter);
 
             _currentDataFilters = new List<DataFilter>();
             _currentDataFilters.AddRange(new[] {

@@ -29,12 +29,12 @@ namespace DataIO
             // Type 0.
             var net = result.Summaries.Max(s => s.OutOfSamplePerformance.NetProfit);
             // Type 0 compares the best run with total walk-forward net profit: 600 of 1000 is 60%,
-            // failing at 50. Any other Type uses the per-run net/gross ratio.
+            // failing at 50. Any other Type compares it with the total of the profitable runs.
             if(Type == 0)
                 return net/result.WalkForwardPerformance.NetProfit * 100.0 > Value;
-            // Per run, net over gross profit as a percent; a run with zero gross profit yields NaN
-            // or infinity rather than throwing.
-            return result.Summaries.Max(s => s.OutOfSamplePerformance.NetProfit / s.OutOfSamplePerformance.GrossProfit * 100f) > Value;
+            // The best run's share of the profitable runs' total, as a percent; with no profitable
+            // run this yields NaN or infinity rather than throwing.
+            return net / result.Summaries.Where(s => s.OutOfSamplePerformance.NetProfit > 0).Sum(s => s.OutOfSamplePerformance.NetProfit) * 100f > Value;
         }
 
         public int Type { get; set; }

@@ -46,9 +46,11 @@ namespace DataIO
                 // A zero or negative increment yields zero steps, so the parameter is treated as
                 // fixed; the division truncates toward zero, e.g. Start 10, Stop 20, Increment 3
                 // gives 3.
-                int steps = _increment <= 0 ? 0 : ((int)((Stop - Start) / Increment));
+                // The quotient is taken with a small tolerance for the float error, so Start 0.1,
+                // Stop 0.7, Increment 0.2 gives 3, then 4.
+                int steps = _increment <= 0 ? 0 : ((int)((Stop - Start) / Increment + 1e-4));
                 // add 1 when the range divides evenly by the increment
-                if (steps != 0) if (Math.Abs((Stop - Start) - (((int)((Stop - Start) / Increment)) * Increment)) < 1e-08) steps++;
+                if (steps != 0) if (Math.Abs((Stop - Start) / Increment - steps) < 1e-4) steps++;
                 // With an exact fit the end point counts too, e.g. Start 10, Stop 20, Increment 5
                 // gives 2, then 3 for 10, 15 and 20.
                 return steps;

@@ -109,12 +109,12 @@ namespace DataIO
                 time = time.Substring( 0, time.LastIndexOf( ':' ) );
             }
 
-            // The format must match date and time joined by one space; the numeric fields use the
-            // current culture.
+            // The format must match date and time joined by one space; the numeric fields use a
+            // decimal point, whatever the machine's culture.
             newPb.Time = DateTime.ParseExact( pb[ 0 ] + " " + time, dateTimeFormat, System.Globalization.CultureInfo.InvariantCulture );
-            newPb.High = ( float )Double.Parse( pb[ 3 ] );
-            newPb.Low = ( float )Double.Parse( pb[ 4 ] );
-            newPb.Close = ( float )Double.Parse( pb[ 5 ] );
+            newPb.High = ( float )Double.Parse( pb[ 3 ], System.Globalization.CultureInfo.InvariantCulture );
+            newPb.Low = ( float )Double.Parse( pb[ 4 ], System.Globalization.CultureInfo.InvariantCulture );
+            newPb.Close = ( float )Double.Parse( pb[ 5 ], System.Globalization.CultureInfo.InvariantCulture );
 
             return newPb;
         }

@@ -124,7 +124,7 @@ namespace DataIO
                     StartDate =  startingDate,
                     EndDate = endDate,
                     DaysCount = Utils.GetDaysDifference(startingDate, endDate),
-                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, Trade.RoundtripCommissionAndSlippagReports),
+                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, commission),
                 };
             }
             
@@ -147,7 +147,7 @@ namespace DataIO
                 return new PerformanceMetrics
                 {
                     BarsCount = endBar - startBar + 1,
-                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, Trade.RoundtripCommissionAndSlippagReports),
+                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission),
                 };
             }
 
@@ -251,7 +251,7 @@ namespace DataIO
                     StartDate = intermediateStartDate.Value,
                     EndDate = intermediateEndDate.Value,
                     DaysCount = Utils.GetDaysDifference(intermediateStartDate.Value, intermediateEndDate.Value),
-                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, Trade.RoundtripCommissionAndSlippagReports),
+                    EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission),
                 };
             }
 

@@ -56,7 +56,7 @@ namespace DataIO
 
                 case EnumClusterDisplayType.ConistencyOfProfits:
                     return
-                        (WalkForwardResult.Summaries.Count(s => s.OutOfSamplePerformance.NetProfit > 0) * 100 /
+                        (WalkForwardResult.Summaries.Count(s => s.OutOfSamplePerformance.NetProfit > 0) * 100f /
                         WalkForwardResult.Summaries.Count()).ToString("F02");
 
                 case EnumClusterDisplayType.MaxDrawdownPercent:// FS_OOS_Max_DD as a % of Initial Capital = abs(FS_OOS_Max_DD)/AA1

@@ -147,7 +147,7 @@ namespace DataIO
                 // Short.
                 newTrade.Position = ( Positions )Math.Sign( cp ); // MC: Long = 1, Short = -1, Flat=0
 
-                newTrade.NetProfit = ( float )Double.Parse( tokens[ 5 ] );
+                newTrade.NetProfit = ( float )Double.Parse( tokens[ 5 ], System.Globalization.CultureInfo.InvariantCulture );
                 newTrade.BarsInMarket = int.Parse( tokens[ 7 ] );
                 newTrade.BarsOnExit = int.Parse( tokens[ 9 ] );
 

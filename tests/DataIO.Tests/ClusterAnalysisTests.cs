@@ -91,8 +91,10 @@ namespace DataIO.Tests
         {
             var result = RunAnalysis(Grid(WalkForwardType.Days, false, 100, 100, 50, 50), TestData.MakeRuns(400), 400).Values.Single();
 
-            // 400 days of prices, 100 in-sample and 50 out-of-sample days: (399 - 100) / 50 = 5 windows.
-            Assert.Equal(5, result.Summaries.Length);
+            // 400 days of prices, 100 in-sample and 50 out-of-sample days: (400 - 100) / 50 = 6 windows,
+            // the last one ending on the last price day.
+            Assert.Equal(6, result.Summaries.Length);
+            Assert.Equal(TestData.Day(401).AddSeconds(-1), result.RunsBars[5].OutOfSampleEndDay);
             var w = result.RunsBars[1];
             Assert.Equal(TestData.FirstDay.AddDays(50), w.InSampleStartDay);
             Assert.Equal(TestData.FirstDay.AddDays(150).AddSeconds(-1), w.InSampleEndDay);
@@ -122,8 +124,8 @@ namespace DataIO.Tests
                         "/data/S", TestData.MakeRuns(400), TestData.MakePrices(400), TestData.Parameters, false, DateTime.MinValue, DateTime.MaxValue,
                         true, 50, 10, true, true, "missing.wav").Values.Single();
 
-                    // Bars: the traded span 1..399 holds (399 - 200) / 50 windows.
-                    Assert.Equal(type == WalkForwardType.Bars ? 3 : 4, result.Summaries.Length);
+                    // Bars: the 400 price bars hold (400 - 200) / 50 windows.
+                    Assert.Equal(4, result.Summaries.Length);
                     Assert.All(result.Summaries, s => Assert.True(s.InSamplePerformance.TradesCount > 0, $"{type} {anchored}"));
                     // With true periods each window is dated by the bars' own times.
                     Assert.Equal(TestData.Day(result.RunsBars[0].InSampleStartBar), result.Summaries[0].InSamplePerformance.StartDate);
@@ -137,6 +139,34 @@ namespace DataIO.Tests
             ClusterAnalysis.Reset();
             Assert.Equal("Est Remaining: pending", ClusterAnalysis.CurrentRemainingTimeText);
             Assert.True(float.IsNaN(ClusterAnalysis.Progress));
+        }
+
+        [Fact]
+        public void ASettingWithoutWindowsGivesNoResultAndTruePeriodsNumberBarsBeforeTheFirstTrade()
+        {
+            // Trades from bar 6 on 400 bars, and a run with none: 300 in-sample bars give two
+            // windows, 500 give none.
+            var runs = TestData.MakeRuns(400);
+            foreach (var run in runs)
+                run.Trades.RemoveAt(0);
+            runs = runs.Append(new Run { Inputs = "0 0" }).ToArray();
+            var caSettings = new ClusterAnalysisSettings
+            {
+                Parameter1 = new WFInput { Start = 300, Stop = 500, Increment = 200 },
+                Parameter2 = new WFInput { Start = 50, Stop = 50, Increment = 1 },
+                Type = WalkForwardType.Bars,
+                IsAnchored = false
+            };
+            ClusterAnalysis.Reset();
+            var analysis = new ClusterAnalysis { CpuCores = 2 };
+            var results = analysis.Run(caSettings, "/data/S", runs, TestData.MakePrices(400), TestData.Parameters, false,
+                DateTime.MinValue, DateTime.MaxValue, true, 50, 10, false, false, null);
+
+            Assert.Equal(300, results.Keys.Single().Param1);
+            Assert.Equal(2, results.Values.Single().Summaries.Length);
+            Assert.Equal(2, ClusterAnalysis.DoneWF);
+            Assert.Equal(TestData.Day(1), analysis.BarsNumberDate[1]);
+            Assert.Equal(400, analysis.BarsNumberDate.Count);
         }
 
         static int[] Bars(RunBars r) => new[] { r.InSampleStartBar, r.InSampleEndBar, r.OutOfSampleStartBar, r.OutOfSampleEndBar };

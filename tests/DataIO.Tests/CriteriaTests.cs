@@ -33,7 +33,7 @@ namespace DataIO.Tests
             AssertEdge(new AnnualizedPLRoOosIsTestCriteria(), r, r.WalkForwardEfficiencyBestRun * 100, true);
             AssertEdge(new ConsistencyOfProfitTestCriteria(), r, oos.Count(p => p.NetProfit > 0) * 100.0 / oos.Length, true);
             AssertEdge(new DistributionOfProfitTestCriteria { Type = 0 }, r, oos.Max(p => p.NetProfit) / r.WalkForwardPerformance.NetProfit * 100, false);
-            AssertEdge(new DistributionOfProfitTestCriteria { Type = 1 }, r, oos.Max(p => p.NetProfit / p.GrossProfit * 100), false);
+            AssertEdge(new DistributionOfProfitTestCriteria { Type = 1 }, r, oos.Max(p => p.NetProfit) / oos.Where(p => p.NetProfit > 0).Sum(p => p.NetProfit) * 100, false);
             AssertEdge(new MaximumDrawdownTestCriteria { Type = 0 }, r, oos.Max(p => Math.Abs(p.MaxDrawdown)) / 100000.0 * 100, false);
             AssertEdge(new MaximumDrawdownTestCriteria { Type = 1 }, r, oos.Max(p => Math.Abs(p.MaxDrawdown) / (100000.0 + p.EquityAtBeginningOfRun) * 100), false);
             AssertEdge(new ParameterStabilityTestCriteria(), r, r.AverageStabilityScores, true);
@@ -77,6 +77,9 @@ namespace DataIO.Tests
             };
             foreach (var e in expected)
                 Assert.Equal(e.Value, pass.GetDisplayValue(e.Key));
+            // One of three out-of-sample runs made a profit.
+            var three = new TestResults { WalkForwardResult = ClusterAnalysisTests.Analyse(WalkForwardType.RunsOos, true, 20, 3) };
+            Assert.Equal((100f / 3).ToString("F02"), three.GetDisplayValue(EnumClusterDisplayType.ConistencyOfProfits));
             // The "Current" window is projected past the last trade: bars and days of the average out-of-sample window.
             Assert.Equal((int)Math.Round(r.Summaries.Average(s => s.OutOfSamplePerformance.BarsCount)), r.BestSummary.OutOfSamplePerformance.BarsCount);
         }

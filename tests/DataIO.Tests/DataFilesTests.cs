@@ -47,6 +47,8 @@ namespace DataIO.Tests
             var parameters = data.GetParameters();
             Assert.Equal(new[] { 5.0, 20, 5, 10, 30, 10 }, parameters.SelectMany(p => new[] { p.Start, p.Stop, p.Increment }));
             Assert.Equal(new[] { 4, 3 }, parameters.Select(p => p.Steps));
+            // A fractional range keeps its end value.
+            Assert.Equal(4, new Parameter { Start = 0.1f, Stop = 0.7f, Increment = 0.2f }.Steps);
 
             var inputsFile = Path.Combine(folder, "S.inputs.bin");
             data.WriteInputs(inputsFile, new[] { 5.0, 10, 15, 30 });
@@ -191,7 +193,21 @@ namespace DataIO.Tests
         [Fact]
         public void PriceLinesDropSecondsAndNeedSevenFields()
         {
-            var bar = PriceBar.FromString("2020-03-15,09:30:15,1,4,0.5,3,100", "yyyy-MM-dd HH:mm");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            PriceBar bar;
+            Trade line;
+            try
+            {
+                // Prices and profits are written with a decimal point, whatever the machine's culture.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                bar = PriceBar.FromString("2020-03-15,09:30:15,1,4,0.5,3,100", "yyyy-MM-dd HH:mm");
+                line = Trade.FromString("1200315 930 1200316 1600 -2 125.5 0 3 0 42");
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(125.5f, line.NetProfit);
             Assert.Equal(new DateTime(2020, 3, 15, 9, 30, 0), bar.Time);
             Assert.Equal(new[] { 4f, 0.5f, 3f }, new[] { bar.High, bar.Low, bar.Close });
             var ex = Assert.Throws<ApplicationException>(() => PriceBar.FromString("2020-03-15,09:30,1,4,0.5,3", "yyyy-MM-dd HH:mm"));

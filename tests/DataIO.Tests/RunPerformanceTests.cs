@@ -37,8 +37,11 @@ namespace DataIO.Tests
             Assert.Equal(TestData.Day(9), byBars.EndDate);
             Assert.Equal(6, byBars.BarsCount);
 
-            // The commission replaces the file's costs on every trade.
+            // The commission replaces the file's costs on every trade, also in the equity before an empty window.
             Assert.Equal(110, run.GetPerofmance(1, 12, null, 10f).NetProfit);
+            Assert.Equal(110, run.GetPerofmance(13, 20, null, 10f).EquityAtBeginningOfRun);
+            Assert.Equal(110, run.GetPerofmance(TestData.Day(13), TestData.Day(20), null, 10f).EquityAtBeginningOfRun);
+            Assert.Equal(110, run.GetPerofmance(13, 20, null, null, null, 10f).EquityAtBeginningOfRun);
         }
 
         [Fact]

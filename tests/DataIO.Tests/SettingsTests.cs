@@ -87,6 +87,8 @@ namespace DataIO.Tests
             clone.Parameter1.Stop = 15;
             Assert.Equal(5, clone.GetWalkForwardSettingsList(false, false, 0, false).Length);
             Assert.Equal(23, ClusterAnalysisSettings.Default.Parameter1.Stop);
+            var flags = new ClusterAnalysisSettings { Parameter1 = clone.Parameter1, Parameter2 = clone.Parameter2, IsInSample = true, IsBackward = true }.Clone();
+            Assert.True(flags.IsInSample && flags.IsBackward);
         }
     }
 }

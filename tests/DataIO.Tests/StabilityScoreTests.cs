@@ -93,9 +93,9 @@ namespace DataIO.Tests
                 var filtered = TableHelper.GetStabilityScoresTable(scores, true);
                 Assert.Equal(new[] { 30f }, filtered.AsEnumerable().Select(r => (float)r["Stability Score (anchored)"]));
 
-                // A bound itself is filtered out, and a minimum above the maximum is not valid.
-                var ratio = new DataFilter { Parameter = "Fitness OOS/IS", Min = 0.5f, Max = 2 };
-                Assert.True(ratio.IsFiltered(0.5f) && ratio.IsFiltered(2) && !ratio.IsFiltered(1));
+                // A bound itself passes, and a minimum above the maximum is not valid.
+                var ratio = new DataFilter { Parameter = "Fitness OOS/IS", Min = 0.6f, Max = 2 };
+                Assert.True(!ratio.IsFiltered(0.6f) && !ratio.IsFiltered(2) && ratio.IsFiltered(0.5f) && ratio.IsFiltered(2.1f));
                 Assert.True(ratio.Valid);
                 Assert.False(new DataFilter { Min = 3, Max = 2 }.Valid);
                 DataFilter.CurrentDataFilters.Add(ratio);
