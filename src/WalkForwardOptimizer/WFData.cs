@@ -261,6 +261,9 @@ namespace WalkForwardOptimizer
         public string[] GetInputNames()
         {
             string[] inputNames = ReadStrings(InputNamesDataFile);
+            // No folder or no names file: null, as the other readers give.
+            if (inputNames == null)
+                return null;
 
             // remove 'Version' tag
             int indexVersion = Array.IndexOf(inputNames, "Version");
@@ -309,7 +312,9 @@ namespace WalkForwardOptimizer
 
         public WFInput[] GetParameters()
         {
-            WFInput[] parameters = GetInputNames().Select(x => new WFInput { Name = x }).ToArray();
+            WFInput[] parameters = GetInputNames()?.Select(x => new WFInput { Name = x }).ToArray();
+            if (parameters == null)
+                return null;
 
             string[] ranges = GetInputRanges();
             // Each range record is five tokens, and the last three are start, stop and increment;
@@ -644,7 +649,7 @@ namespace WalkForwardOptimizer
                     }
 
                     // check start of section
-                    if ((WfTrades.Count != 0 && WfTrades.Last().EntryDate == 0) || (lastTrades != null && lastTrades.Last().EntryDate == 0))
+                    if ((WfTrades.Count != 0 && WfTrades.Last().EntryDate == 0) || (WfTrades.Count == 0 && lastTrades != null && lastTrades.Last().EntryDate == 0))
                     {
                         periodStart.Add(trade.EntryDateTime);
                     }
@@ -659,6 +664,9 @@ namespace WalkForwardOptimizer
             if (!HasMoreData)
             {
                 readingPercent = 100;
+                // The next chunked read opens the file anew from its start.
+                br.Close();
+                br = null;
             }
             currentTrades = WfTrades.ToArray();
             return currentTrades;
@@ -692,14 +700,14 @@ namespace WalkForwardOptimizer
             for (double start = InSampleRate; start < 0.99; start += ((1 - InSampleRate) * 0.1))
             {
                 double end = start;
-                // If the run is too short, bars can truncate to 0, and then trades[bars - 1]
-                // throws.
+                // If the run is too short, bars can truncate to 0: that slice holds no trade and
+                // stops at the first one.
                 int bars = (int)(trades.Length * end);
                 double netProfit = trades.Where((_, i) => i < bars).Sum(x => x.NetProfit);
                 results.Add(new WFResult
                 {
                     PeriodStart = trades.First().EntryDateTime,
-                    PeriodStop = trades[bars - 1].EntryDateTime,
+                    PeriodStop = trades[Math.Max(bars, 1) - 1].EntryDateTime,
                     Bars = bars,
                     NetProfit = netProfit,
                     InSample = start

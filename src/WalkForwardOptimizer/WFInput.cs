@@ -36,14 +36,16 @@ namespace WalkForwardOptimizer
             get
             {
                 // An increment of zero or less gives zero steps and avoids dividing by zero.
-                int result = _increment <= 0 ? 0 : (int)((Stop - Start) / Increment);
-                if (result != 0)
+                // The quotient is taken with a small tolerance for the floating-point error, so
+                // start 0.1, stop 0.7, increment 0.2 gives 3 and not 2.
+                int result = _increment <= 0 ? 0 : (int)((Stop - Start) / Increment + 1e-9);
+                if (_increment > 0)
                 {
-                    int steps = (int)((Stop - Start) / Increment);
+                    int steps = (int)((Stop - Start) / Increment + 1e-9);
                     // Counts the start value itself: start 1, stop 10, increment 3 gives 3 steps
                     // plus 1 = 4 values (1, 4, 7, 10). When the range is smaller than one
-                    // increment, the quotient is 0 and the result stays 0.
-                    if ((Start + (steps * Increment)) <= Stop)
+                    // increment, the quotient is 0 and the start value alone gives 1.
+                    if ((Start + (steps * Increment)) <= Stop + 1e-9)
                         result += 1;
                 }
                 return result;

@@ -47,7 +47,8 @@ namespace DataIO.Tests
             var parameters = data.GetParameters();
             Assert.Equal(new[] { 5.0, 20, 5, 10, 30, 10 }, parameters.SelectMany(p => new[] { p.Start, p.Stop, p.Increment }));
             Assert.Equal(new[] { 4, 3 }, parameters.Select(p => p.Steps));
-            // A fractional range keeps its end value.
+            // A single value is one step, and a fractional range keeps its end value.
+            Assert.Equal(new[] { 1, 4 }, new[] { new WFInput { Start = 5, Stop = 5, Increment = 1 }, new WFInput { Start = 0.1, Stop = 0.7, Increment = 0.2 } }.Select(p => p.Steps));
             Assert.Equal(4, new Parameter { Start = 0.1f, Stop = 0.7f, Increment = 0.2f }.Steps);
 
             var inputsFile = Path.Combine(folder, "S.inputs.bin");
@@ -77,6 +78,9 @@ namespace DataIO.Tests
             Assert.Equal(new[] { 2, 5 }, new[] { slices[0].Bars, slices.Last().Bars });
             Assert.Equal(70, slices[0].NetProfit);
             Assert.Equal(TestData.Day(4), slices[0].PeriodStop);
+            // A run of two trades: the first slices hold no trade.
+            var shortRun = data.walkForward(trades.Skip(1).Take(2).ToArray());
+            Assert.Equal((11, 0, 0.0), (shortRun.Length, shortRun[0].Bars, shortRun[0].NetProfit));
         }
 
         [Fact]
@@ -86,7 +90,7 @@ namespace DataIO.Tests
             var whole = new WFData { FolderName = folder };
             whole.GetTrades();
 
-            foreach (var blocks in new[] { 1, 3, 4 })
+            foreach (var blocks in new[] { 1, 3, 4, 5 })
             {
                 var data = new WFData { FolderName = folder };
                 int read = 0;
@@ -102,6 +106,8 @@ namespace DataIO.Tests
                 Assert.Equal(whole.PeriodStop, data.PeriodStop);
                 Assert.Equal(whole.BarsList, data.BarsList);
                 Assert.Equal(whole.NetProfitList, data.NetProfitList);
+                // A new chunked read starts again at the beginning of the file.
+                Assert.Equal(Math.Min(blocks, 10), data.GetTradesEx(blocks).Length);
             }
         }
 
@@ -111,6 +117,8 @@ namespace DataIO.Tests
             Assert.Null(new WFData().TradeListsDataFile);
             var missing = new WFData { FolderName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
             Assert.Null(missing.InputNamesDataFile);
+            Assert.Null(missing.GetInputNames());
+            Assert.Null(missing.GetParameters());
             Assert.Null(missing.GetTrades());
             Assert.Null(missing.GetPrices());
         }
