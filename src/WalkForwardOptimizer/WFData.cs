@@ -319,8 +319,8 @@ namespace WalkForwardOptimizer
             string[] ranges = GetInputRanges();
             // Each range record is five tokens, and the last three are start, stop and increment;
             // tokens left over after the last full record are ignored.
-            int i = ranges.Length/5;
-            for (int cnt = 0; cnt < i; cnt++)
+            int recordCount = ranges.Length/5;
+            for (int cnt = 0; cnt < recordCount; cnt++)
             {
                 // double.Parse uses the current culture, so the decimal separator in the file must
                 // match the machine's settings. There must be at least as many names as range
@@ -473,7 +473,7 @@ namespace WalkForwardOptimizer
 
             byte[] byteData = File.ReadAllBytes(TradeListsDataFile);
 
-            List<WFTrade> WfTrades = new List<WFTrade>();
+            List<WFTrade> trades = new List<WFTrade>();
 
             // Per-period lists are reset, but barCount, netProfit, currentTradeGroup and
             // WalkForwardResults are fields kept across calls, so they carry over from any earlier
@@ -494,11 +494,11 @@ namespace WalkForwardOptimizer
                 }
 
                 // check end of section
-                if (WfTrades.Count!=0 && trade.EntryDate == 0)
+                if (trades.Count!=0 && trade.EntryDate == 0)
                 {
                     // The stop date comes from the record just before the marker, which is the
                     // last trade of the run.
-                    periodStop.Add(WfTrades.Last().EntryDateTime);
+                    periodStop.Add(trades.Last().EntryDateTime);
                     barsList.Add(barCount);
                     netProfitList.Add(netProfit);
                     updateWalkForwardResults(currentTradeGroup.ToArray());
@@ -518,18 +518,18 @@ namespace WalkForwardOptimizer
                 }
 
                 // check start of section
-                if (WfTrades.Count != 0 && WfTrades.Last().EntryDate == 0)
+                if (trades.Count != 0 && trades.Last().EntryDate == 0)
                 {
                     periodStart.Add(trade.EntryDateTime);
                 }
 
-                WfTrades.Add(trade);
+                trades.Add(trade);
             }
             // Runs counts markers, not groups, so a file without a trailing marker reports one run
             // fewer than the number of groups closed.
-            Runs = WfTrades.Count(v => v.EntryDate == 0);
+            Runs = trades.Count(v => v.EntryDate == 0);
 
-            return WfTrades.ToArray();
+            return trades.ToArray();
         }
 
         private BinaryReader br;
@@ -585,7 +585,7 @@ namespace WalkForwardOptimizer
                 currentTrades = null;
             }
             long fileSize = new FileInfo(TradeListsDataFile).Length;
-            List<WFTrade> WfTrades = new List<WFTrade>();
+            List<WFTrade> trades = new List<WFTrade>();
 
             // HasMoreData is true only when strictly more than one block remains; a remainder of
             // exactly one block is read now and reported as the end.
@@ -613,9 +613,9 @@ namespace WalkForwardOptimizer
 
                     // check end of section
                     // if items is not empty and trade is empty
-                    if (WfTrades.Count != 0 && trade.EntryDate == 0)
+                    if (trades.Count != 0 && trade.EntryDate == 0)
                     {
-                        periodStop.Add(WfTrades.Last().EntryDateTime);
+                        periodStop.Add(trades.Last().EntryDateTime);
                         barsList.Add(barCount);
                         netProfitList.Add(netProfit);
                         updateWalkForwardResults(currentTradeGroup.ToArray());
@@ -625,7 +625,7 @@ namespace WalkForwardOptimizer
                     }
                     // check last element of last file
                     // if items is empty and last file exists and trade is empty
-                    else if (WfTrades.Count == 0 && lastTrades != null && trade.EntryDate == 0)
+                    else if (trades.Count == 0 && lastTrades != null && trade.EntryDate == 0)
                     {
                         periodStop.Add(lastTrades.Last().EntryDateTime);
                         barsList.Add(barCount);
@@ -649,18 +649,18 @@ namespace WalkForwardOptimizer
                     }
 
                     // check start of section
-                    if ((WfTrades.Count != 0 && WfTrades.Last().EntryDate == 0) || (WfTrades.Count == 0 && lastTrades != null && lastTrades.Last().EntryDate == 0))
+                    if ((trades.Count != 0 && trades.Last().EntryDate == 0) || (trades.Count == 0 && lastTrades != null && lastTrades.Last().EntryDate == 0))
                     {
                         periodStart.Add(trade.EntryDateTime);
                     }
 
-                    WfTrades.Add(trade);
+                    trades.Add(trade);
                 }
             }
 
             // Adds to Runs instead of assigning, so Runs must be reset by the caller before a new
             // chunked read.
-            Runs += WfTrades.Count(v => v.EntryDate == 0);
+            Runs += trades.Count(v => v.EntryDate == 0);
             if (!HasMoreData)
             {
                 readingPercent = 100;
@@ -668,7 +668,7 @@ namespace WalkForwardOptimizer
                 br.Close();
                 br = null;
             }
-            currentTrades = WfTrades.ToArray();
+            currentTrades = trades.ToArray();
             return currentTrades;
         }
 
@@ -694,15 +694,13 @@ namespace WalkForwardOptimizer
 
             List<WFResult> results = new List<WFResult>();
 
-            int inSampleIndex = 0;
             // Floating-point steps are compared with 0.99, not 1, so that accumulated error cannot
             // add a near-1 slice that duplicates the whole-run entry.
             for (double start = InSampleRate; start < 0.99; start += ((1 - InSampleRate) * 0.1))
             {
-                double end = start;
                 // If the run is too short, bars can truncate to 0: that slice holds no trade and
                 // stops at the first one.
-                int bars = (int)(trades.Length * end);
+                int bars = (int)(trades.Length * start);
                 double netProfit = trades.Where((_, i) => i < bars).Sum(x => x.NetProfit);
                 results.Add(new WFResult
                 {
@@ -712,7 +710,6 @@ namespace WalkForwardOptimizer
                     NetProfit = netProfit,
                     InSample = start
                 });
-                inSampleIndex++;
             }
             results.Add(new WFResult
             {

@@ -41,11 +41,10 @@ namespace WalkForwardOptimizer
                 int result = _increment <= 0 ? 0 : (int)((Stop - Start) / Increment + 1e-9);
                 if (_increment > 0)
                 {
-                    int steps = result;
                     // Counts the start value itself: start 1, stop 10, increment 3 gives 3 steps
                     // plus 1 = 4 values (1, 4, 7, 10). When the range is smaller than one
                     // increment, the quotient is 0 and the start value alone gives 1.
-                    if ((Start + (steps * Increment)) <= Stop + 1e-9)
+                    if ((Start + (result * Increment)) <= Stop + 1e-9)
                         result += 1;
                 }
                 return result;

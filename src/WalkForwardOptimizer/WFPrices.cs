@@ -87,8 +87,7 @@ namespace WalkForwardOptimizer
             result.Low = BitConverter.ToDouble(byteData, iStart + 24);
             result.Close = BitConverter.ToDouble(byteData, iStart + 32);
             result.VolumeUp = BitConverter.ToInt64(byteData, iStart + 40);
-            // Offset 48 is the last 8 bytes of the 56-byte record.
-            result.VolumeDown = BitConverter.ToInt64(byteData, iStart + 40 + 8);                                    
+            result.VolumeDown = BitConverter.ToInt64(byteData, iStart + 48);
             return result;
         }
 

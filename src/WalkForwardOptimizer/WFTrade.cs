@@ -144,23 +144,23 @@ namespace WalkForwardOptimizer
         public static WFTrade FromBytes(byte[] byteData, int iStart)
         {
             WFTrade result = new WFTrade();
-            result.EntryDate = BitConverter.ToInt32(byteData, iStart + 0);
+            result.EntryDate = BitConverter.ToInt32(byteData, iStart);
             result.EntryTime = BitConverter.ToInt32(byteData, iStart + 4);
             result.EntryPrice = BitConverter.ToDouble(byteData, iStart + 8);
 
-            result.ExitDate = BitConverter.ToInt32(byteData, iStart + 8 + 8);
-            result.ExitTime = BitConverter.ToInt32(byteData, iStart + 12 + 8);
-            result.ExitPrice = BitConverter.ToDouble(byteData, iStart + 16 + 8);
+            result.ExitDate = BitConverter.ToInt32(byteData, iStart + 16);
+            result.ExitTime = BitConverter.ToInt32(byteData, iStart + 20);
+            result.ExitPrice = BitConverter.ToDouble(byteData, iStart + 24);
 
-            result.Shares = BitConverter.ToInt32(byteData, iStart + 16 + 16);
+            result.Shares = BitConverter.ToInt32(byteData, iStart + 32);
 
-            result.LongExit = BitConverter.ToInt32(byteData, iStart + 20 + 16);
-            result.NetProfit = BitConverter.ToDouble(byteData, iStart + 24 + 16);
-            result.MaxDrawDown = BitConverter.ToDouble(byteData, iStart + 24 + 24);
+            result.LongExit = BitConverter.ToInt32(byteData, iStart + 36);
+            result.NetProfit = BitConverter.ToDouble(byteData, iStart + 40);
+            result.MaxDrawDown = BitConverter.ToDouble(byteData, iStart + 48);
 
-            result.BarsInTheMarket = BitConverter.ToInt32(byteData, iStart + 24 + 32);
-            result.BarsWhenClosed = BitConverter.ToInt32(byteData, iStart + 28 + 32);
-            result.DaysSinceFirstTrade = BitConverter.ToInt32(byteData, iStart + 32 + 32);
+            result.BarsInTheMarket = BitConverter.ToInt32(byteData, iStart + 56);
+            result.BarsWhenClosed = BitConverter.ToInt32(byteData, iStart + 60);
+            result.DaysSinceFirstTrade = BitConverter.ToInt32(byteData, iStart + 64);
             return result;
         }
 
