@@ -47,7 +47,7 @@ namespace DataIO {
             if (string.IsNullOrEmpty(TradeStationPriceDataFile)) return null;
 
             var bytes = File.ReadAllBytes(TradeStationPriceDataFile);
-            for (var i = 0; i < bytes.Length; i += 56) {
+            for (var i = 0; i < bytes.Length; i += PriceBar.SizeInBytes) {
                 var bar = PriceBar.FromBytes(bytes, i);
                 if (bar.Close > 0) {
                     while (barDict.ContainsKey(bar.Time)) {

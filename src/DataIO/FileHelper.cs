@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace DataIO {
     /// <summary>
-    /// issue #15: Determine the file formats by checking specific suffix
+    /// Determine the file formats by checking specific suffix
     /// </summary>
     public static class FileHelper {
         public static string GetFile(string folderPath, string suffix) {
@@ -31,9 +31,6 @@ namespace DataIO {
         }
 
 
-        /// <summary>
-        /// issue #15
-        /// </summary>
         public static DataFormat DetermineDataFormat(string folderPath) {
             var files = Directory.GetFiles(folderPath, "*.*");
             if (files.Length == 0) {
