@@ -24,15 +24,13 @@ namespace DataIO
                     int oosDays = settings.WalkForwardOosDays;
                     // Must agree with BuildRunsBarsByDays, because BuildSummary indexes RunsBars
                     // up to this count, so both measure the same span.
-                    int days_walk_forward_runs = (days - isDays) / oosDays;
-                    return days_walk_forward_runs;
+                    return (days - isDays) / oosDays;
                 case WalkForwardType.Bars:
                     GetBarsCount(runs, prices, settings.HasDateFilter, out int _, out int _, out int bars);
-                    int bar_is_bars = settings.WalkForwardIsBars;
-                    int bar_oos_bars = settings.WalkForwardOosBars;
+                    int isBars = settings.WalkForwardIsBars;
+                    int oosBars = settings.WalkForwardOosBars;
                     // The same bar count as BuildRunsBarsByBars.
-                    int b_walk_forward_runs = (bars - bar_is_bars) / bar_oos_bars;
-                    return b_walk_forward_runs;
+                    return (bars - isBars) / oosBars;
                 case WalkForwardType.RunsOos:
                 case WalkForwardType.RunsOosBkwd:
                 case WalkForwardType.RunsIs:
@@ -50,40 +48,40 @@ namespace DataIO
                 return null; // no runs
             // Every layout builder reads Trades[0] and the last trade, so runs with no trades are
             // removed first.
-            Run[] Runs2 = Runs.Where(r => r.Trades.Count > 0).ToArray(); // for sure runs have at least 1 trade
-            if (Runs2.Length == 0)
+            Run[] runsWithTrades = Runs.Where(r => r.Trades.Count > 0).ToArray(); // for sure runs have at least 1 trade
+            if (runsWithTrades.Length == 0)
                 return null; // no runs
             RunBars[] runsBars = null;
             switch (settings.WalkForwardType)
             {
                 case WalkForwardType.RunsOos:
-                    runsBars = BuildRunsBarsForRunsOos(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsOos(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.RunsOosBkwd:
-                    runsBars = BuildRunsBarsForRunsOosBkwd(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsOosBkwd(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.RunsIs:
-                    runsBars = BuildRunsBarsForRunsIs(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsIs(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.RunsIsBkwd:
-                    runsBars = BuildRunsBarsForRunsIsBkwd(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsIsBkwd(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.RunsIsFullPeriod:
-                    runsBars = BuildRunsBarsForRunsIsFullPeriod(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsIsFullPeriod(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.RunsIsFullPeriodBkwd:
-                    runsBars = BuildRunsBarsForRunsIsFullPeriodBkwd(Runs2, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsForRunsIsFullPeriodBkwd(runsWithTrades, prices, settings.Anchored, settings.WalkForwardOosPercent, settings.WalkForwardRuns, settings.HasDateFilter);
                     break;
                 case WalkForwardType.Days:
-                    runsBars = BuildRunsBarsByDays(Runs2, prices, settings.Anchored, settings.WalkForwardIsDays, settings.WalkForwardOosDays, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsByDays(runsWithTrades, prices, settings.Anchored, settings.WalkForwardIsDays, settings.WalkForwardOosDays, settings.HasDateFilter);
                     break;
                 case WalkForwardType.Bars:
-                    runsBars = BuildRunsBarsByBars(Runs2, prices, settings.Anchored, settings.WalkForwardIsBars, settings.WalkForwardOosBars, settings.HasDateFilter);
+                    runsBars = BuildRunsBarsByBars(runsWithTrades, prices, settings.Anchored, settings.WalkForwardIsBars, settings.WalkForwardOosBars, settings.HasDateFilter);
                     break;
             }
             // The bar-number map is rebuilt on each call. Without true periods it is cleared, so
             // Summary sees an empty map.
-            BuildBarsNumberDate(Runs2, prices, settings.UseTruePeriods);
+            BuildBarsNumberDate(runsWithTrades, prices, settings.UseTruePeriods);
             return runsBars;
         }
         private void BuildBarsNumberDate(Run[] runs, Dictionary<DateTime, PriceBar> prices, bool useTruePeriods)
@@ -107,22 +105,22 @@ namespace DataIO
                 }
 
             long lastBarsNumber = 0;
-            var BarsNumberDate = new Dictionary<long, DateTime>();
+            var barsNumberDate = new Dictionary<long, DateTime>();
             // Relies on the prices dictionary enumerating in chronological order. The fill below
             // assumes consecutive keys are consecutive bars.
-            var SortedDate = prices.Keys.ToArray();
+            var sortedDates = prices.Keys.ToArray();
 
-            for (int i = 0; i < SortedDate.Length; i++)
+            for (int i = 0; i < sortedDates.Length; i++)
             {
-                var dateTime = SortedDate[i];
+                var dateTime = sortedDates[i];
                 if (dateBarsNumberLookup.TryGetValue(dateTime, out long barsNumber))
                 {
                     lastBarsNumber = barsNumber;
-                    BarsNumberDate.Add(lastBarsNumber, dateTime);
+                    barsNumberDate.Add(lastBarsNumber, dateTime);
                     // The first matched timestamp may carry a bar number above 1. The numbers
                     // below it are filled backward from earlier price keys, stopping at bar 1 or
                     // at index 0.
-                    if (BarsNumberDate.Count == 1 && barsNumber > 1)
+                    if (barsNumberDate.Count == 1 && barsNumber > 1)
                     {
                         // ensure we fill full range from the beginning
                         long l = lastBarsNumber - 1;
@@ -130,7 +128,7 @@ namespace DataIO
                         // gaps. In that case Dictionary.Add throws on the duplicate key.
                         for (int j = i - 1; j >= 0; j--)
                         {
-                            BarsNumberDate.Add(l--, SortedDate[j]);
+                            barsNumberDate.Add(l--, sortedDates[j]);
                             if (l <= 0)
                                 break;
                         }
@@ -143,11 +141,11 @@ namespace DataIO
                     if (lastBarsNumber > 0)
                     {
                         lastBarsNumber++;
-                        BarsNumberDate.Add(lastBarsNumber, dateTime);
+                        barsNumberDate.Add(lastBarsNumber, dateTime);
                     }
                 }
             }
-            this.BarsNumberDate = BarsNumberDate;
+            this.BarsNumberDate = barsNumberDate;
         }
 
         private RunBars[] BuildRunsBarsByBars(Run[] runs, Dictionary<DateTime, PriceBar> prices, bool anchored, int WalkForwardIsBars, int WalkForwardOosBars, bool HasDateFilter)
@@ -197,14 +195,13 @@ namespace DataIO
             GetBarsCount(runs, prices, HasDateFilter, out int firstBar, out int lastBar, out int totalBarsCount);
             double oOsPercentDbl = 0.01 * WalkForwardOosPercent;
             double inSamplePercentDbl = (1 - oOsPercentDbl);
-            int WalkForwardRuns_ = WalkForwardRuns;
             int barsPerRunIS, barsPerRunOOS;
             if (anchored)
             {
                 // Anchored split: total bars = IS + runs * OOS, with IS:OOS = (1 - p):p, so m =
                 // total / (runs * p + (1 - p)). Example: 1000 bars, p = 0.2, 4 runs give m = 1000
                 // / 1.6 = 625, so OOS = 125 and IS = 500.
-                double m = totalBarsCount / (WalkForwardRuns_ * oOsPercentDbl + inSamplePercentDbl);
+                double m = totalBarsCount / (WalkForwardRuns * oOsPercentDbl + inSamplePercentDbl);
                 barsPerRunOOS = (int)Math.Round(m * oOsPercentDbl);
                 barsPerRunIS = (int)Math.Round(m * inSamplePercentDbl);
             }
@@ -214,12 +211,12 @@ namespace DataIO
                 // + m). Example: 1000 bars, p = 0.2 (m = 4) and 4 runs give OOS = 125 and IS =
                 // 500. The percent must be above 0, or m divides by zero.
                 double m = (inSamplePercentDbl / oOsPercentDbl);
-                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns_ + m));
+                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns + m));
                 barsPerRunIS = (int)Math.Round(m * barsPerRunOOS);
             }
 
-            RunBars[] runsBars = new RunBars[WalkForwardRuns_];
-            for (int i = 0; i < WalkForwardRuns_; i++)
+            RunBars[] runsBars = new RunBars[WalkForwardRuns];
+            for (int i = 0; i < WalkForwardRuns; i++)
             {
                 int inSampleStart = anchored ? firstBar : firstBar + i * barsPerRunOOS;
                 int inSampleEnd = firstBar + i * barsPerRunOOS + barsPerRunIS - 1;
@@ -234,23 +231,22 @@ namespace DataIO
             GetBarsCount(runs, prices, HasDateFilter, out int firstBar, out int lastBar, out int totalBarsCount);
             double oOsPercentDbl = 0.01 * WalkForwardOosPercent;
             double inSamplePercentDbl = (1 - oOsPercentDbl);
-            int WalkForwardRuns_ = WalkForwardRuns;
             int barsPerRunIS, barsPerRunOOS;
             if (anchored)
             {
-                double m = totalBarsCount / (WalkForwardRuns_ * oOsPercentDbl + inSamplePercentDbl);
+                double m = totalBarsCount / (WalkForwardRuns * oOsPercentDbl + inSamplePercentDbl);
                 barsPerRunOOS = (int)Math.Round(m * oOsPercentDbl);
                 barsPerRunIS = (int)Math.Round(m * inSamplePercentDbl);
             }
             else
             {
                 double m = (inSamplePercentDbl / oOsPercentDbl);
-                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns_ + m));
+                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns + m));
                 barsPerRunIS = (int)Math.Round(m * barsPerRunOOS);
             }
 
-            RunBars[] runsBars = new RunBars[WalkForwardRuns_];
-            for (int i = 0; i < WalkForwardRuns_; i++)
+            RunBars[] runsBars = new RunBars[WalkForwardRuns];
+            for (int i = 0; i < WalkForwardRuns; i++)
             {
                 // Windows are laid out from the last bar toward the start. Window 0 ends on
                 // lastBar, and each later window ends barsPerRunOOS bars earlier unless anchored.
@@ -271,25 +267,24 @@ namespace DataIO
             GetBarsCount(runs, prices, HasDateFilter, out int firstBar, out int lastBar, out int totalBarsCount);
             double oOsPercentDbl = 0.01 * WalkForwardOosPercent;
             double inSamplePercentDbl = (1 - oOsPercentDbl);
-            int WalkForwardRuns_ = WalkForwardRuns;
             int barsPerRunIS, barsPerRunOOS;
             if (anchored)
             {
                 // In the Is modes the percent roles are swapped: the larger share becomes the
                 // stepping window, and the smaller share becomes the leading window.
-                double m = totalBarsCount / (WalkForwardRuns_ * inSamplePercentDbl + oOsPercentDbl);
+                double m = totalBarsCount / (WalkForwardRuns * inSamplePercentDbl + oOsPercentDbl);
                 barsPerRunOOS = (int)Math.Round(m * inSamplePercentDbl);
                 barsPerRunIS = (int)Math.Round(m * oOsPercentDbl);
             }
             else
             {
                 double m = (oOsPercentDbl / inSamplePercentDbl);
-                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns_ + m));
+                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns + m));
                 barsPerRunIS = (int)Math.Round(m * barsPerRunOOS);
             }
 
-            RunBars[] runsBars = new RunBars[WalkForwardRuns_];
-            for (int i = 0; i < WalkForwardRuns_; i++)
+            RunBars[] runsBars = new RunBars[WalkForwardRuns];
+            for (int i = 0; i < WalkForwardRuns; i++)
             {
                 int inSampleStart = anchored ? firstBar : firstBar + i * barsPerRunOOS;
                 int inSampleEnd = firstBar + i * barsPerRunOOS + (barsPerRunIS - 1);
@@ -304,23 +299,22 @@ namespace DataIO
             GetBarsCount(runs, prices, HasDateFilter, out int firstBar, out int lastBar, out int totalBarsCount);
             double oOsPercentDbl = 0.01 * WalkForwardOosPercent;
             double inSamplePercentDbl = (1 - oOsPercentDbl);
-            int WalkForwardRuns_ = WalkForwardRuns;
             int barsPerRunIS, barsPerRunOOS;
             if (anchored)
             {
-                double m = totalBarsCount / (WalkForwardRuns_ * inSamplePercentDbl + oOsPercentDbl);
+                double m = totalBarsCount / (WalkForwardRuns * inSamplePercentDbl + oOsPercentDbl);
                 barsPerRunOOS = (int)Math.Round(m * inSamplePercentDbl);
                 barsPerRunIS = (int)Math.Round(m * oOsPercentDbl);
             }
             else
             {
                 double m = (oOsPercentDbl / inSamplePercentDbl);
-                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns_ + m));
+                barsPerRunOOS = (int)Math.Round(totalBarsCount / (WalkForwardRuns + m));
                 barsPerRunIS = (int)Math.Round(m * barsPerRunOOS);
             }
 
-            RunBars[] runsBars = new RunBars[WalkForwardRuns_];
-            for (int i = 0; i < WalkForwardRuns_; i++)
+            RunBars[] runsBars = new RunBars[WalkForwardRuns];
+            for (int i = 0; i < WalkForwardRuns; i++)
             {
                 int outOfSampleEnd = anchored ? lastBar : lastBar - i * barsPerRunOOS;
                 int outOfSampleStart = lastBar - i * barsPerRunOOS - (barsPerRunIS - 1);
@@ -433,13 +427,13 @@ namespace DataIO
                 var trades = run.Trades;
                 // Every run needs at least one trade. BuildRunsBars filters runs with zero trades
                 // before calling this method.
-                var firsTrade = trades[0];
+                var firstTrade = trades[0];
 
-                int barsOnEntry = firsTrade.BarsOnEntry;
+                int barsOnEntry = firstTrade.BarsOnEntry;
                 if (barsOnEntry < firstBar)
                 {
                     firstBar = barsOnEntry;
-                    firstDateTime = firsTrade.EntryDateTime;
+                    firstDateTime = firstTrade.EntryDateTime;
                 }
 
                 var lastTrade = trades[trades.Count - 1];
@@ -494,11 +488,11 @@ namespace DataIO
                 }
                 // Runs with enough trades rank first, then higher fitness wins. First() throws if
                 // Runs is empty.
-                var inSampleOptmalRun = Runs.OrderByDescending(r => r.AdHocPerformance.PromoteTrades(settings.MinRequiredTrades)).ThenByDescending(r => r.AdHocFitness).First();
+                var inSampleOptimalRun = Runs.OrderByDescending(r => r.AdHocPerformance.PromoteTrades(settings.MinRequiredTrades)).ThenByDescending(r => r.AdHocFitness).First();
                 // Each summary is chained to the previous window's summary. The first window gets
                 // null.
-                Summary isSummary = i > 0 ? summaries[i - 1] : null;
-                summaries[i] = new Summary((i + 1).ToString(), inSampleOptmalRun, runBars, settings.WalkForwardType, isSummary, this.BarsNumberDate);
+                Summary previousSummary = i > 0 ? summaries[i - 1] : null;
+                summaries[i] = new Summary((i + 1).ToString(), inSampleOptimalRun, runBars, settings.WalkForwardType, previousSummary, this.BarsNumberDate);
             }
             return summaries;
         }
@@ -534,12 +528,10 @@ namespace DataIO
                     r.AdHocFitness = r.AdHocPerformance.GetFitness(null, null);
                 });
             }
-            var globalOptmalRun = Runs.OrderByDescending(r => r.AdHocPerformance.PromoteTrades(settings.MinRequiredTrades)).ThenByDescending(r => r.AdHocFitness).First();
+            var globalOptimalRun = Runs.OrderByDescending(r => r.AdHocPerformance.PromoteTrades(settings.MinRequiredTrades)).ThenByDescending(r => r.AdHocFitness).First();
 
 
             Run bestRun = new Run { SQNMetricsEnabled = settings.SQNMetricsEnabled, DrawdownMode = settings.DrawdownMode };
-            List<float> trcount = new List<float>();
-            List<DateTime> trExitDT = new List<DateTime>();
             var isSummary = Summaries[0];
             // The walk-forward equity starts with the first window's in-sample trades. Every
             // window then appends only its out-of-sample trades, selected by exit bar or by exit
@@ -550,8 +542,6 @@ namespace DataIO
             if (isTrades.Count() > 0)
             {
                 bestRun.Trades.AddRange(isTrades);
-                trExitDT.Add(bestRun.Trades.Last().ExitDateTime);
-                trcount.Add(bestRun.Trades.Count);
             }
             foreach (var summary in Summaries)
             {
@@ -561,12 +551,10 @@ namespace DataIO
                 if (oosTrd.Count() > 0)
                 {
                     bestRun.Trades.AddRange(oosTrd);
-                    trcount.Add(bestRun.Trades.Count);
-                    trExitDT.Add(bestRun.Trades.Last().ExitDateTime);
                 }
             }
 
-            return new Result { BestOptimizationRun = globalOptmalRun, WalkForwardRun = bestRun };
+            return new Result { BestOptimizationRun = globalOptimalRun, WalkForwardRun = bestRun };
         }
         private void GetMinMaxPerformance(Run[] runs, out PerformanceMetrics minPerformance, out PerformanceMetrics maxPerformance)
         {
@@ -697,7 +685,7 @@ namespace DataIO
             int oosBarsLen = (int)Math.Round(summaries.Select(s => s.OutOfSamplePerformance.BarsCount).Average());
 
             var lastDateTime = bestRun.Trades.Last().ExitDateTime;
-            int daysInOosPeriod = (int)Math.Round((double)summaries.Select(s => s.OutOfSamplePerformance.DaysCount).Average());
+            int daysInOosPeriod = (int)Math.Round(summaries.Select(s => s.OutOfSamplePerformance.DaysCount).Average());
 
             RunBars runBars = new RunBars(
                 1,
@@ -715,7 +703,7 @@ namespace DataIO
         public static float Progress
         {
             // Returns NaN before Run sets TotalWF, because 0/0 in float gives NaN.
-            get { return (float)DoneWF / (float)TotalWF * 100f; }
+            get { return (float)DoneWF / TotalWF * 100f; }
         }
         public static TimeSpan ElaspedTime
         {
