@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using MathNet.Numerics.Statistics;
 
@@ -100,10 +99,10 @@ namespace DataIO
 
             // Doesn't add equity at the beginning of run since last trade from the previous run is already 
             // included
-            var sync = GetPerofmance(trades, trades[0].BarsOnEntry, trades.Last().BarsOnExit, startDate, endDate, Trade.RoundtripCommissionAndSlippagReports);
-            sync.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, Trade.RoundtripCommissionAndSlippagReports);
+            var performance = GetPerofmance(trades, trades[0].BarsOnEntry, trades.Last().BarsOnExit, startDate, endDate, Trade.RoundtripCommissionAndSlippagReports);
+            performance.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, Trade.RoundtripCommissionAndSlippagReports);
 
-            return sync;
+            return performance;
 
         }
 
@@ -128,13 +127,13 @@ namespace DataIO
                 };
             }
             
-            var sync = GetPerofmance(trades, trades[0].BarsOnEntry, trades.Last().BarsOnExit, startingDate, endDate, commission);
+            var performance = GetPerofmance(trades, trades[0].BarsOnEntry, trades.Last().BarsOnExit, startingDate, endDate, commission);
             
             // Doesn't add equity at the beginning of run since last trade from the previous run is already 
             // included
-            sync.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, commission);
+            performance.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeRun, commission);
 
-            return sync;
+            return performance;
         }
 
         public PerformanceMetrics GetPerofmance(int startBar, int endBar, DateTime? isEndDate, float commission, Dictionary<long, DateTime> barsNumberDateTime = null)
@@ -176,10 +175,10 @@ namespace DataIO
 
             // Doesn't add equity at the beginning of run since last trade from the previous run is already 
             // included
-            var sync = GetPerofmance(trades, startBar, endBar, startDate, endDate, commission);
-            sync.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission);
+            var performance = GetPerofmance(trades, startBar, endBar, startDate, endDate, commission);
+            performance.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission);
 
-            return sync;
+            return performance;
         }
 
         public PerformanceMetrics GetPerofmance(int startBar, int endBar, DateTime? startDate, DateTime? endDate, DateTime? isEndDate,
@@ -257,10 +256,10 @@ namespace DataIO
 
             // Doesn't add equity at the beginning of run since last trade from the previous run is already 
             // included
-            var sync = GetPerofmance(trades, startBar, endBar, intermediateStartDate.Value, intermediateEndDate.Value, commission);
-            sync.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission);
+            var performance = GetPerofmance(trades, startBar, endBar, intermediateStartDate.Value, intermediateEndDate.Value, commission);
+            performance.EquityAtBeginningOfRun = TradeHelper.GetTradesNetProfit(tradesBeforeBar, commission);
 
-            return sync;
+            return performance;
         }
 
         /// <summary>
@@ -506,7 +505,7 @@ namespace DataIO
             double equityMaxDrawDownInterday = 0;
             double equityMinDrawDownInterday = 0;
             var date = dates[0];
-            double equityBeforeIng = 0;
+            double drawdownBeforeTrade = 0;
             drawDownsIntraDay = new List<double>();
             var intermediateDrawdowns = new List<double>();
 
@@ -534,10 +533,10 @@ namespace DataIO
                 intermediateDrawdowns.Add(dd);
 
                 var maxadv = tradeMaxAdverseExcursion[index];
-                // equityBeforeIng is the closed drawdown after the previous trade (0 for the
+                // drawdownBeforeTrade is the closed drawdown after the previous trade (0 for the
                 // first). A prior drawdown of -50 and an excursion of -30 give -80. This assumes
                 // MaxAdverseExcursion is zero or negative.
-                equityMaxDrawDownInterday = equityBeforeIng + maxadv;
+                equityMaxDrawDownInterday = drawdownBeforeTrade + maxadv;
                 drawDownsIntraDay.Add(equityMaxDrawDownInterday);
 
                 if (equityMaxDrawDownInterday < equityMinDrawDownInterday)
@@ -548,7 +547,7 @@ namespace DataIO
                     equityAtStartDrawdown = high.Value;
                 }
 
-                equityBeforeIng = dd;
+                drawdownBeforeTrade = dd;
 
             }
 
@@ -660,7 +659,6 @@ namespace DataIO
             var tradesDates = TradeHelper.GetTradesDates(trades);
             var equityPoints = TradeHelper.GetTradesEquity(trades, commission);
             var consecProfitability = GetConsecProfitability(trades, commission);
-            var culture = CultureInfo.InvariantCulture;
 
             performanceMetrics.AvgBarsInWinners = (float)winningTrades.Select(t => t.BarsInMarket).DefaultIfEmpty().Average();
             performanceMetrics.AvgBarsInLosers = (float)losingTrades.Select(t => t.BarsInMarket).DefaultIfEmpty().Average();
@@ -752,34 +750,34 @@ namespace DataIO
                 var tradesCount = trades.Count;
                 // Both sizes are rounded up with +0.5. For 10 trades they are Round(3.8) = 4 and
                 // Round(7.2) = 7, so groups 2 and 3 hold the latest 7 and the latest 4 trades.
-                var three_quatersGroupSize = (int)Math.Round(tradesCount * (0.33) + 0.5);
-                var half_quatersGroupSize = (int)Math.Round(tradesCount * (0.67) + 0.5);
+                var oneThirdGroupSize = (int)Math.Round(tradesCount * (0.33) + 0.5);
+                var twoThirdsGroupSize = (int)Math.Round(tradesCount * (0.67) + 0.5);
 
                 var sortedTradesByDateDesc = trades.OrderByDescending(t => t.ExitDateTime);
                 // Takes from the lazy descending sequence. Each use re-sorts trades, and the later
                 // calls reorder by exit time themselves.
-                var last1_3rd = sortedTradesByDateDesc.Take(half_quatersGroupSize);
-                var last1_4rth = sortedTradesByDateDesc.Take(three_quatersGroupSize);
+                var lastTwoThirds = sortedTradesByDateDesc.Take(twoThirdsGroupSize);
+                var lastOneThird = sortedTradesByDateDesc.Take(oneThirdGroupSize);
 
                 performanceMetrics.SQNGroup1 = CalcSQN(sortedTradesByDateDesc, commission);
-                performanceMetrics.SQNGroup2 = CalcSQN(last1_3rd, commission);
-                performanceMetrics.SQNGroup3 = CalcSQN(last1_4rth, commission);
+                performanceMetrics.SQNGroup2 = CalcSQN(lastTwoThirds, commission);
+                performanceMetrics.SQNGroup3 = CalcSQN(lastOneThird, commission);
 
                 performanceMetrics.SQNScoreGroup1 = CalcSQNScore(sortedTradesByDateDesc, commission);
-                performanceMetrics.SQNScoreGroup2 = CalcSQNScore(last1_3rd, commission);
-                performanceMetrics.SQNScoreGroup3 = CalcSQNScore(last1_4rth, commission);
+                performanceMetrics.SQNScoreGroup2 = CalcSQNScore(lastTwoThirds, commission);
+                performanceMetrics.SQNScoreGroup3 = CalcSQNScore(lastOneThird, commission);
 
                 if (DrawdownMode == DrawdownModes.ClosedTradeDrawdown)
                 {
                     performanceMetrics.NetProfitDrawdownSQNGroup1 = CalcNetProfitDrawDown(sortedTradesByDateDesc, commission, 3);
-                    performanceMetrics.NetProfitDrawdownSQNGroup2 = CalcNetProfitDrawDown(last1_3rd, commission, 2);
-                    performanceMetrics.NetProfitDrawdownSQNGroup3 = CalcNetProfitDrawDown(last1_4rth, commission, 1);
+                    performanceMetrics.NetProfitDrawdownSQNGroup2 = CalcNetProfitDrawDown(lastTwoThirds, commission, 2);
+                    performanceMetrics.NetProfitDrawdownSQNGroup3 = CalcNetProfitDrawDown(lastOneThird, commission, 1);
                 }
                 else
                 {
                     performanceMetrics.NetProfitDrawdownSQNGroup1 = CalcNetProfitDrawDownIntraday(sortedTradesByDateDesc, commission, 3);
-                    performanceMetrics.NetProfitDrawdownSQNGroup2 = CalcNetProfitDrawDownIntraday(last1_3rd, commission, 2);
-                    performanceMetrics.NetProfitDrawdownSQNGroup3 = CalcNetProfitDrawDownIntraday(last1_4rth, commission, 1);
+                    performanceMetrics.NetProfitDrawdownSQNGroup2 = CalcNetProfitDrawDownIntraday(lastTwoThirds, commission, 2);
+                    performanceMetrics.NetProfitDrawdownSQNGroup3 = CalcNetProfitDrawDownIntraday(lastOneThird, commission, 1);
                 }
             }
 
