@@ -331,8 +331,7 @@ namespace DataIO
         {
             var type = Anchored ? "WFAP" : "WFRP";
             var isText = GetIsTextInFileName();
-            var ret = $"{type}_{system}_{isText}.txt";
-            return ret;
+            return $"{type}_{system}_{isText}.txt";
         }
 
         public string GetWFReportFileNameOos(string system)
@@ -340,8 +339,7 @@ namespace DataIO
             var type = Anchored ? "WFAP" : "WFRP";
             var oosText = GetOosTextInFileName();
 
-            var ret = $"{type}_{system}_{oosText}.txt";
-            return ret;
+            return $"{type}_{system}_{oosText}.txt";
         }
 
         /// <summary>
@@ -353,8 +351,7 @@ namespace DataIO
             var type = Anchored ? "WFAP" : "WFRP";
             var oosText = GetOosTextInFileName();
 
-            var ret = $"{type}_{system}_{oosText}_OverallResult.txt";
-            return ret;
+            return $"{type}_{system}_{oosText}_OverallResult.txt";
         }
     }
 }

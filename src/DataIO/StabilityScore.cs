@@ -70,9 +70,7 @@ namespace DataIO
                 // (IS net profit × IS normalized average trade) / (OOS net profit × OOS normalized
                 // average trade). This is float arithmetic, so a zero divisor yields infinity or
                 // NaN rather than an exception.
-                var ratio = profitPerTradeIs / wfPerformance.NetProfit / avgTradeOosNorm;
-
-                return ratio;
+                return profitPerTradeIs / wfPerformance.NetProfit / avgTradeOosNorm;
             }
         }
 
@@ -100,10 +98,7 @@ namespace DataIO
                 string fitnessString =
                     string.Join(" * ", Fitnesses.Select(f => f.Key.ToString() + "^" + f.Value.ToString()));
 
-                string formattedString =
-                      fitnessString + string.Format(" // OptimizationCommission={0}", OptimzationCommisionSlippage);
-
-                return formattedString;
+                return fitnessString + string.Format(" // OptimizationCommission={0}", OptimzationCommisionSlippage);
             }
         }
 
@@ -134,7 +129,7 @@ namespace DataIO
 
             try
             {
-                // first locate the whole StabilityScore segmested from the text
+                // first locate the whole StabilityScore segment from the text
                 endIdx = text.IndexOf(" // ");
                 fitnessesCandidate = text.Substring(0, endIdx);
                 // Skips the four-character " // " separator.
@@ -214,8 +209,7 @@ namespace DataIO
 
         public static bool IsValidFitnessString(string text)
         {
-            var info = FromString(text);
-            return info != null;
+            return FromString(text) != null;
         }
 
         /// <summary>

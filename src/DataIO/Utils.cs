@@ -24,24 +24,20 @@ namespace DataIO
         /// </summary>
         public static int[] ScaleValues(int from, int end, int n)
         {
-            double step = (double)(end - from) / (double)n; 
-            var result = Enumerable.Range(0, n).Select(x => (int)(from + x * step)).ToArray();
-
-            return result;
+            double step = (double)(end - from) / n;
+            return Enumerable.Range(0, n).Select(x => (int)(from + x * step)).ToArray();
         }
 
         public static Color[] ScaleColorRed(int n)
         {
             // The green and blue channels grow together from 100, so the shades run from darker
             // red toward pale pink.
-            var result = ScaleValues(100, 240, n).Select(x => Color.FromArgb(255, x, x)).ToArray();
-            return result;
+            return ScaleValues(100, 240, n).Select(x => Color.FromArgb(255, x, x)).ToArray();
         }
 
         public static Color[] ScaleColorBlue(int n)
         {
-            var result = ScaleValues(100, 240, n).Select(x => Color.FromArgb(x, x, 255)).ToArray();
-            return result;
+            return ScaleValues(100, 240, n).Select(x => Color.FromArgb(x, x, 255)).ToArray();
         }
 
         /// <summary>
@@ -96,16 +92,14 @@ namespace DataIO
             {
                 for (int i = nInputs - 1; i > 0; i--)
                 {
-                    int subscore = CalcStabilityScore(inputsCurrent, inputsRuns[i - 1], count);
-                    score += subscore;
+                    score += CalcStabilityScore(inputsCurrent, inputsRuns[i - 1], count);
                 }
             }
             else
             {
                 for (int i = nInputs - 1; i > 0; i--)
                 {
-                    int subscore = CalcStabilityScore(inputsRuns[i], inputsRuns[i - 1], count);
-                    score += subscore;
+                    score += CalcStabilityScore(inputsRuns[i], inputsRuns[i - 1], count);
                 }
             }
 
@@ -184,14 +178,12 @@ namespace DataIO
             settings.NullValueHandling = NullValueHandling.Ignore;
             settings.Formatting = Newtonsoft.Json.Formatting.Indented;
 
-            string s = JsonConvert.SerializeObject(t, settings);
-            return s;
+            return JsonConvert.SerializeObject(t, settings);
         }
 
         public static void SerializeJsonFile<T>(string filePath, T t)
         {
-            string s = SerializeJson<T>(t);
-            System.IO.File.WriteAllText(filePath, s);
+            File.WriteAllText(filePath, SerializeJson<T>(t));
         }
 
         /// <summary>
@@ -213,34 +205,27 @@ namespace DataIO
             settings.ContractResolver = new OrderedContractResolver();
             settings.Formatting = Newtonsoft.Json.Formatting.None;
 
-            string s = JsonConvert.SerializeObject(t, settings);
-            return s;
+            return JsonConvert.SerializeObject(t, settings);
         }
 
         public static T DeserializeJson<T>(string s)
         {
-            T t = JsonConvert.DeserializeObject<T>(s);
-            return t;
+            return JsonConvert.DeserializeObject<T>(s);
         }
 
         public static T DeserializeJsonFile<T>(string filePath)
         {
-            string s = System.IO.File.ReadAllText(filePath);
-            T t = DeserializeJson<T>(s);
-            return t;
+            return DeserializeJson<T>(File.ReadAllText(filePath));
         }
 
         public static T DeserializeJson<T>(string s, params JsonConverter[] converters)
         {
-            T t = JsonConvert.DeserializeObject<T>(s, converters);
-            return t;
+            return JsonConvert.DeserializeObject<T>(s, converters);
         }
 
         public static T DeserializeJsonFile<T>(string filePath, params JsonConverter[] converters)
         {
-            string s = System.IO.File.ReadAllText(filePath);
-            T t = DeserializeJson<T>(s, converters);
-            return t;
+            return DeserializeJson<T>(File.ReadAllText(filePath), converters);
         }
 
         /// <summary>
