@@ -236,9 +236,9 @@ namespace DataIO
                 WalkForwardResult = this,
                 Results = results
             };
-            string overallResut = tr.Passed ? "PASS" : "FAIL";
+            string overallResult = tr.Passed ? "PASS" : "FAIL";
 
-            sb.AppendLine("OVERALL RESULT           "+ overallResut);
+            sb.AppendLine("OVERALL RESULT           "+ overallResult);
             sb.AppendLine();
             File.WriteAllText(path, sb.ToString());
         }
@@ -280,11 +280,11 @@ namespace DataIO
                 WalkForwardResult = this,
                 Results = results
             };
-            string overallResut = tr.Passed ? "PASS" : "FAIL";
+            string overallResult = tr.Passed ? "PASS" : "FAIL";
 
             sb.AppendLine();
             sb.Append("   OVERALL RESULT".PadRight(33));
-            sb.Append(overallResut);
+            sb.Append(overallResult);
             sb.AppendLine();
 
             return sb.ToString();

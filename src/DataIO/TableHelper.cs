@@ -319,7 +319,7 @@ namespace DataIO
         }
 
         /// <summary>
-        /// These names must match the case labels in GetStatbiltyScorceField and the value order in
+        /// These names must match the case labels in GetStabilityScoreField and the value order in
         /// GetStabilityScoresTable. They become float columns between "Fitness" and "Inputs", so
         /// renaming or reordering one without the others shifts the data.
         /// </summary>
@@ -354,7 +354,7 @@ namespace DataIO
         /// The IS values come from OptimizationPerformance and the OOS values from
         /// WalkForwardPerformance.
         /// </summary>
-        private static float GetStatbiltyScorceField(StabilityScore ss, string parameter)
+        private static float GetStabilityScoreField(StabilityScore ss, string parameter)
         {
             PerformanceMetrics i = ss.OptimizationPerformance;
             PerformanceMetrics o = ss.WalkForwardPerformance;
@@ -417,7 +417,7 @@ namespace DataIO
             {
                 // A row is kept when filtering is off, or when no current filter rejects its value
                 // for that filter's column.
-                if (!filtered || !DataFilter.CurrentDataFilters.Any(f => f.IsFiltered(GetStatbiltyScorceField(ss, f.Parameter))))
+                if (!filtered || !DataFilter.CurrentDataFilters.Any(f => f.IsFiltered(GetStabilityScoreField(ss, f.Parameter))))
                 {
                     PerformanceMetrics i = ss.OptimizationPerformance;
                     PerformanceMetrics o = ss.WalkForwardPerformance;
@@ -510,8 +510,8 @@ namespace DataIO
                 {
                     var kv = grp.First();
                     Settings s = kv.Key;
-                    var fails1 = kv.Value.Results.Where(r => !r.Value).ToArray();
-                    var strResults = String.Join("\r\n - ", fails1.Select(r => $"{r.Key.Name} fail").ToArray());
+                    var failedCriteria = kv.Value.Results.Where(r => !r.Value).ToArray();
+                    var strResults = String.Join("\r\n - ", failedCriteria.Select(r => $"{r.Key.Name} fail").ToArray());
                     rows.Add(s.GetParam2Text() + "\r\n - " + strResults);
                 }
                 table.Rows.Add(rows.ToArray());
@@ -526,8 +526,8 @@ namespace DataIO
                         {
                             var kv = grp.ElementAt(i);
                             Settings s = kv.Key;
-                            var fails1 = kv.Value.Results.Where(r => !r.Value).ToArray();
-                            var strResults = String.Join("\r\n - ", fails1.Select(r => $"{r.Key.Name} fail").ToArray());
+                            var failedCriteria = kv.Value.Results.Where(r => !r.Value).ToArray();
+                            var strResults = String.Join("\r\n - ", failedCriteria.Select(r => $"{r.Key.Name} fail").ToArray());
                             rows.Add(s.GetParam2Text() + "\r\n - " + strResults);
                         }
                         else
