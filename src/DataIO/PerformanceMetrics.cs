@@ -239,101 +239,94 @@ namespace DataIO
 
     float GetFitness(PerformanceMetrics performance, FitnessType fitnessType)
     {
-      try
+      switch (fitnessType)
       {
-        switch (fitnessType)
-        {
-          case FitnessType.NetProfit:
-            return performance.NetProfit;
-          case FitnessType.AvgTrade:
-            return performance.AvgTrade;
-          case FitnessType.MedianTrade:
-            return performance.MedianTrade;
-          case FitnessType.AvgDistanceBetweenNewHighs:
-            // Inverted so that a shorter distance between new highs scores higher. A zero distance
-            // scores 0.
-            return Divide(1, performance.AvgDistanceBetweenNewHighs);
-          case FitnessType.Drawdown:
-            return performance.MaxDrawdown;
-          case FitnessType.AvgOfTopFiveDrawDowns:
-            return performance.AvgOfTopFiveDrawdowns;
-          case FitnessType.SumOfAreasOfDrawdown:
-            return performance.SumOfAreasOfDrawdown;
-          case FitnessType.Pearson:
-            return performance.Pearson;
-          case FitnessType.PearsonDate:
-            return performance.PearsonDate;
-          case FitnessType.PercentProfitable:
-            return performance.PercentProfitable;
-          case FitnessType.ProfitFactor:
-            return performance.ProfitFactor;
-          case FitnessType.SharpeRatio:
-            return performance.SharpeRatio;
-          case FitnessType.TradesCount:
-            return performance.TradesCount;
-          case FitnessType.VBasePlusMinusShort:
-            return performance.VBasePlusMinusShort;
-          case FitnessType.VBasePlusMinusMedium:
-            return performance.VBasePlusMinusMedium;
-          case FitnessType.VBasePlusMinusLong:
-            return performance.VBasePlusMinusLong;
+        case FitnessType.NetProfit:
+          return performance.NetProfit;
+        case FitnessType.AvgTrade:
+          return performance.AvgTrade;
+        case FitnessType.MedianTrade:
+          return performance.MedianTrade;
+        case FitnessType.AvgDistanceBetweenNewHighs:
+          // Inverted so that a shorter distance between new highs scores higher. A zero distance
+          // scores 0.
+          return Divide(1, performance.AvgDistanceBetweenNewHighs);
+        case FitnessType.Drawdown:
+          return performance.MaxDrawdown;
+        case FitnessType.AvgOfTopFiveDrawDowns:
+          return performance.AvgOfTopFiveDrawdowns;
+        case FitnessType.SumOfAreasOfDrawdown:
+          return performance.SumOfAreasOfDrawdown;
+        case FitnessType.Pearson:
+          return performance.Pearson;
+        case FitnessType.PearsonDate:
+          return performance.PearsonDate;
+        case FitnessType.PercentProfitable:
+          return performance.PercentProfitable;
+        case FitnessType.ProfitFactor:
+          return performance.ProfitFactor;
+        case FitnessType.SharpeRatio:
+          return performance.SharpeRatio;
+        case FitnessType.TradesCount:
+          return performance.TradesCount;
+        case FitnessType.VBasePlusMinusShort:
+          return performance.VBasePlusMinusShort;
+        case FitnessType.VBasePlusMinusMedium:
+          return performance.VBasePlusMinusMedium;
+        case FitnessType.VBasePlusMinusLong:
+          return performance.VBasePlusMinusLong;
 
-          case FitnessType.NetProfitAvgDistanceBetweenNewHighs:
-            return performance.NetProfitAvgDistanceBetweenNewHighs;
-          case FitnessType.NetProfitAvgTrade:
-            return performance.NetProfitAvgTrade;
-          case FitnessType.NetProfitDrawdown:
-            return performance.NetProfitDrawdown;
-          case FitnessType.NetProfitAvgOfTopFiveDrawDowns:
-            return performance.NetProfitAvgOfTopFiveDrawDowns;
-          case FitnessType.NetProfitSumOfAreasOfDrawdown:
-            return performance.NetProfitSumOfAreasOfDrawdown;
-          case FitnessType.NetProfitDrawdownPearsonProfitFactorSharpeRatio:
-            return performance.NetProfitDrawdownPearsonProfitFactorSharpeRatio;
-          case FitnessType.NetProfitDrawdownProfitFactor:
-            return performance.NetProfitDrawdownProfitFactor;
-          case FitnessType.NetProfitDrawdownWinners:
-            return performance.NetProfitDrawdownWinners;
-          case FitnessType.NetProfitPearson:
-            return performance.NetProfitPearson;
-          case FitnessType.NetProfitPearsonProfitFactorSharpeRatio:
-            return performance.NetProfitPearsonProfitFactorSharpeRatio;
-          case FitnessType.NetProfitPearsonSquared:
-            return performance.NetProfitPearsonSquared;
-          case FitnessType.NetProfitProfitFactor:
-            return performance.NetProfitProfitFactor;
-          case FitnessType.NetProfitProfitFactorSharpeRatio:
-            return performance.NetProfitProfitFactorSharpeRatio;
-          case FitnessType.NetProfitSharpeRatio:
-            return performance.NetProfitSharpeRatio;
-          case FitnessType.PROM:
-            return performance.Prom;
-          case FitnessType.SQNGroup1:
-            return performance.SQNGroup1;
-          case FitnessType.SQNGroup2:
-            return performance.SQNGroup2;
-          case FitnessType.SQNGroup3:
-            return performance.SQNGroup3;
-          case FitnessType.SQNScoreGroup1:
-            return performance.SQNScoreGroup1;
-          case FitnessType.SQNScoreGroup2:
-            return performance.SQNScoreGroup2;
-          case FitnessType.SQNScoreGroup3:
-            return performance.SQNScoreGroup3;
-          case FitnessType.MinNetProfitDrawdown:
-            return performance.MinNetProfitDrawdown;
-          case FitnessType.MinSQN:
-            return performance.MinSQN;
-          case FitnessType.Rank:
-            return performance.Rank;
-          default:
-            // Any new FitnessType member needs a case here, or scoring throws.
-            throw new Exception($"Unknown fitness type ({fitnessType})");
-        }
-      }
-      catch (Exception)
-      {
-        throw;
+        case FitnessType.NetProfitAvgDistanceBetweenNewHighs:
+          return performance.NetProfitAvgDistanceBetweenNewHighs;
+        case FitnessType.NetProfitAvgTrade:
+          return performance.NetProfitAvgTrade;
+        case FitnessType.NetProfitDrawdown:
+          return performance.NetProfitDrawdown;
+        case FitnessType.NetProfitAvgOfTopFiveDrawDowns:
+          return performance.NetProfitAvgOfTopFiveDrawDowns;
+        case FitnessType.NetProfitSumOfAreasOfDrawdown:
+          return performance.NetProfitSumOfAreasOfDrawdown;
+        case FitnessType.NetProfitDrawdownPearsonProfitFactorSharpeRatio:
+          return performance.NetProfitDrawdownPearsonProfitFactorSharpeRatio;
+        case FitnessType.NetProfitDrawdownProfitFactor:
+          return performance.NetProfitDrawdownProfitFactor;
+        case FitnessType.NetProfitDrawdownWinners:
+          return performance.NetProfitDrawdownWinners;
+        case FitnessType.NetProfitPearson:
+          return performance.NetProfitPearson;
+        case FitnessType.NetProfitPearsonProfitFactorSharpeRatio:
+          return performance.NetProfitPearsonProfitFactorSharpeRatio;
+        case FitnessType.NetProfitPearsonSquared:
+          return performance.NetProfitPearsonSquared;
+        case FitnessType.NetProfitProfitFactor:
+          return performance.NetProfitProfitFactor;
+        case FitnessType.NetProfitProfitFactorSharpeRatio:
+          return performance.NetProfitProfitFactorSharpeRatio;
+        case FitnessType.NetProfitSharpeRatio:
+          return performance.NetProfitSharpeRatio;
+        case FitnessType.PROM:
+          return performance.Prom;
+        case FitnessType.SQNGroup1:
+          return performance.SQNGroup1;
+        case FitnessType.SQNGroup2:
+          return performance.SQNGroup2;
+        case FitnessType.SQNGroup3:
+          return performance.SQNGroup3;
+        case FitnessType.SQNScoreGroup1:
+          return performance.SQNScoreGroup1;
+        case FitnessType.SQNScoreGroup2:
+          return performance.SQNScoreGroup2;
+        case FitnessType.SQNScoreGroup3:
+          return performance.SQNScoreGroup3;
+        case FitnessType.MinNetProfitDrawdown:
+          return performance.MinNetProfitDrawdown;
+        case FitnessType.MinSQN:
+          return performance.MinSQN;
+        case FitnessType.Rank:
+          return performance.Rank;
+        default:
+          // Any new FitnessType member needs a case here, or scoring throws.
+          throw new Exception($"Unknown fitness type ({fitnessType})");
       }
     }
 
